@@ -1,0 +1,61 @@
+using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace MRemoteWin.Core;
+
+public static class LegacyImport
+{
+    private const string DoneMarker = ".legacy-import-done";
+
+    /// <summary>
+    /// An IOException is swallowed only for optional files, which then report false; for required
+    /// files it propagates.
+    /// </summary>
+    private static bool TryCopy(string file, string target, bool optional)
+    {
+        try
+        {
+            File.Copy(file, target);
+            return true;
+        }
+        catch (IOException) when (optional)
+        {
+            return false;
+        }
+    }
+
+    private static string MovePaths(string json, string oldDir, string newDir)
+    {
+        // Both prefixes end in exactly one separator, so "C:\Old" does not match "C:\Older\x" and
+        // the suffix joins cleanly.
+        var oldPrefix = Path.TrimEndingDirectorySeparator(oldDir) + Path.DirectorySeparatorChar;
+        var newPrefix = Path.TrimEndingDirectorySeparator(newDir) + Path.DirectorySeparatorChar;
+
+        // Rebuilds the tree rather than mutating it, since a node already attached to a parent
+        // cannot be added to a new one; untouched leaves are deep-cloned for the same reason.
+        JsonNode? Map(JsonNode? node) => node switch
+        {
+            JsonObject obj => new JsonObject(obj.Select(p => KeyValuePair.Create(p.Key, Map(p.Value)))),
+            JsonArray arr => new JsonArray(arr.Select(n => Map(n)).ToArray()),
+            JsonValue val when val.TryGetValue<string>(out var s)
+                && s.StartsWith(oldPrefix, StringComparison.OrdinalIgnoreCase)
+                => JsonValue.Create(newPrefix + s[oldPrefix.Length..])!,
+            _ => node?.DeepClone(),
+        };
+
+        JsonNode? parsed;
+        try
+        {
+            parsed = JsonNode.Parse(json);
+        }
+        catch (JsonException)
+        {
+            // Text that is not JSON is handed back unchanged rather than failing the import.
+            return json;
+        }
+
+        // A literal JSON null parses to a null node, so the original text is returned.
+        return Map(parsed)?.ToJsonString() ?? json;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace MRemoteWin.Core;
+
+/// <summary>
+/// WrongPassword is ordinal 0, the value default(VaultError) yields.
+/// </summary>
+public enum VaultError { WrongPassword, Corrupt, Locked }
