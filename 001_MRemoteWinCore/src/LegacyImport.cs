@@ -8,6 +8,37 @@ public static class LegacyImport
 {
     private const string DoneMarker = ".legacy-import-done";
 
+    /// <summary>Without these the import has not happened: their copy failing ends it, to be tried again.</summary>
+    private static readonly string[] RequiredFiles = ["connections.json", "passwords.vault"];
+
+    /// <summary>
+    /// Copies the files of the legacy data folder under <paramref name="appData"/> into this
+    /// program's folder, once: paths inside the copied JSON files are moved to the new folder, a
+    /// file already in the new folder is kept, and the marker left at the end stops later runs.
+    /// </summary>
+    /// <returns>True when the import ran now.</returns>
+    public static bool Run(string appData)
+    {
+        var oldDir = Path.Combine(appData, AppInfo.LegacyName);
+        var newDir = Path.Combine(appData, AppInfo.Name);
+        var marker = Path.Combine(newDir, DoneMarker);
+        if (File.Exists(marker) || !Directory.Exists(oldDir))
+            return false;
+        Directory.CreateDirectory(newDir);
+        foreach (var file in Directory.EnumerateFiles(oldDir))
+        {
+            var name = Path.GetFileName(file);
+            var target = Path.Combine(newDir, name);
+            if (File.Exists(target)
+                || !TryCopy(file, target, optional: !RequiredFiles.Contains(name, StringComparer.OrdinalIgnoreCase)))
+                continue;
+            if (name.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+                AtomicFile.Write(target, System.Text.Encoding.UTF8.GetBytes(MovePaths(File.ReadAllText(target), oldDir, newDir)));
+        }
+        File.WriteAllText(marker, "");
+        return true;
+    }
+
     /// <summary>
     /// An IOException is swallowed only for optional files, which then report false; for required
     /// files it propagates.

@@ -7,7 +7,7 @@ public sealed record RdpSettings
     /// Record value equality over these fields is what ConnectionItem.ContentEquals relies on, so
     /// any new field joins the undo comparison automatically.
     /// </summary>
-    public RdpResolution Resolution { get; set; } = RdpResolution.Fit;
+    public RdpResolution Resolution { get; set; } = RdpResolution.FitToWindow;
     /// <summary>
     /// Validation accepts only 8, 15, 16, 24 or 32 for RDP items; other depths make the item fail
     /// to run.

@@ -273,7 +273,7 @@ public sealed class RfbClient
                 {
                     case 0:  // connection failed; the reason follows
                         // This failure comes before any authentication, so it is reported as
-                        // ConnectionFailed, not AuthenticationFailed.
+                        // Refused, not AuthenticationFailed.
                         _failureIsAuth = false;
                         _phase = Phase.FailureReason;
                         break;
@@ -336,7 +336,7 @@ public sealed class RfbClient
                 else if (_minor >= 8)  // §7.1.3: on 3.8 a failure reason follows; before that it is not sent
                 {
                     // The flag makes the reason that follows surface as AuthenticationFailed, not
-                    // ConnectionFailed.
+                    // Refused.
                     _failureIsAuth = true;
                     _phase = Phase.FailureReason;
                 }
@@ -358,7 +358,7 @@ public sealed class RfbClient
                     return false;
                 }
                 string reason = Latin1(Bytes((int)reasonLength));
-                throw Fail(_failureIsAuth ? RfbFailureKind.AuthenticationFailed : RfbFailureKind.ConnectionFailed, reason);
+                throw Fail(_failureIsAuth ? RfbFailureKind.AuthenticationFailed : RfbFailureKind.Refused, reason);
 
             case Phase.ServerInit:  // RFC 6143 §7.3.2
                 if (!Available(2 + 2 + 16 + 4)) return false;

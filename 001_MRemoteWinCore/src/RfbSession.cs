@@ -13,9 +13,6 @@ public abstract record RfbEvent
     public sealed record Failed(RfbFailure Failure) : RfbEvent;
 }
 
-/// <summary>The reason a session ended badly.</summary>
-public enum RfbFailureKind { PasswordRequired, AuthenticationFailed, UnsupportedSecurity, Refused, Protocol }
-
 /// <summary>
 /// Detail defaults to empty, which Message treats as "no reason given".
 /// </summary>

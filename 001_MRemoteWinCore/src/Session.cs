@@ -2,13 +2,6 @@ using System.Collections.ObjectModel;
 
 namespace MRemoteWin.Core;
 
-public enum SessionPhase
-{
-    Connecting,
-    Connected,
-    Disconnected,
-}
-
 public sealed record SessionState(SessionPhase Phase, string? Reason = null, string? Note = null)
 {
     public static SessionState Connecting { get; } = new(SessionPhase.Connecting);

@@ -116,7 +116,7 @@ public sealed class SftpTransferQueue
             var cancelling = _items[index].State == SftpJobState.Cancelling;
             // && binds before ||: a cancelling job that ends with an error counts as cancelled,
             // one that ends without an error still counts as complete.
-            var state = skipped || cancelling && error != null ? SftpJobState.Cancelled : error != null ? SftpJobState.Failed : SftpJobState.Complete;
+            var state = skipped || cancelling && error != null ? SftpJobState.Cancelled : error != null ? SftpJobState.Failed : SftpJobState.Completed;
             // Only a failure keeps its message; cancelled and complete rows never carry an error.
             _items[index] = _items[index] with { State = state, Error = state == SftpJobState.Failed ? error : null };
             if (error != null || skipped || cancelling)
@@ -131,6 +131,6 @@ public sealed class SftpTransferQueue
     {
         // Queued, Running and Cancelling rows stay, so the active job is never removed out from
         // under Finish.
-        lock (_gate) _items.RemoveAll(job => job.State is SftpJobState.Complete or SftpJobState.Failed or SftpJobState.Cancelled);
+        lock (_gate) _items.RemoveAll(job => job.State is SftpJobState.Completed or SftpJobState.Failed or SftpJobState.Cancelled);
     }
 }
