@@ -53,6 +53,27 @@ public class ConnectionFileTests
     }
 
     [Fact]
+    public void NewFileIsOpenedAndFollowsOutsideEditsWhenSaved()
+    {
+        using var folder = new TestFolder();
+        using var store = folder.Store();
+        store.LoadAtLaunch();
+        var path = folder.File("team.json");
+
+        Assert.True(store.CreateFile(path));
+        Assert.Equal(path, store.FilePath);
+        Assert.Equal(ConnectionFileFormat.Document, ConnectionFile.Read(path).Format);
+        Assert.False(store.CreateFile(path));
+        store.Create(new ConnectionItem("mine"), null);
+        store.FlushPendingSave();
+        File.WriteAllBytes(path, ConnectionFile.Encode([new ConnectionItem("theirs")], ConnectionFileFormat.Document));
+        store.CheckForExternalChange();
+        Assert.Equal(["theirs"], store.Items.Select(i => i.Name));
+        Assert.True(store.Open(store.Paths.ConnectionsFile));
+        Assert.True(store.IsDefaultFile);
+    }
+
+    [Fact]
     public void NewerVersionIsRefusedWithItsReason()
     {
         using var folder = new TestFolder();

@@ -64,4 +64,37 @@ public class SftpTests
         Assert.Throws<SftpException>(() => SftpClient.Child("..", "/home"));
         Assert.Equal("/a", SftpClient.Child("a", "/"));
     }
+
+    [Fact]
+    public void TransferQueueRunsOneJobAtATimeAndPausesOnFailure()
+    {
+        var queue = new SftpTransferQueue();
+        var first = queue.Enqueue(SftpDirection.Upload, "/l/a", "/r/a")!.Value;
+        var second = queue.Enqueue(SftpDirection.Download, "/l/b", "/r/b")!.Value;
+        var third = queue.Enqueue(SftpDirection.Upload, "/l/c", "/r/c")!.Value;
+
+        Assert.Equal(first, queue.Next()!.Id);
+        Assert.Null(queue.Next());
+        queue.Progress(first, 5, 10);
+        queue.Progress(first, 3, 10);
+        queue.Progress(second, 1, 10);
+        Assert.Equal(5UL, queue.Jobs[0].Transferred);
+        queue.Finish(first);
+        Assert.False(queue.Cancel(third));
+        Assert.Equal(second, queue.Next()!.Id);
+        queue.Finish(second, "disk full");
+        Assert.True(queue.Paused);
+        Assert.Null(queue.Next());
+        Assert.Equal([SftpJobState.Completed, SftpJobState.Failed, SftpJobState.Cancelled], queue.Jobs.Select(j => j.State));
+        Assert.Equal("disk full", queue.Jobs[1].Error);
+
+        queue.Resume();
+        var fourth = queue.Enqueue(SftpDirection.Upload, "/l/d", "/r/d")!.Value;
+        Assert.Equal(fourth, queue.Next()!.Id);
+        Assert.True(queue.Cancel(fourth));
+        queue.Finish(fourth, "cancelled by user");
+        Assert.Equal(SftpJobState.Cancelled, queue.Jobs[3].State);
+        queue.ClearFinished();
+        Assert.Empty(queue.Jobs);
+    }
 }

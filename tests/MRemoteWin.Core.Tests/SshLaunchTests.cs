@@ -76,4 +76,24 @@ public class SshLaunchTests
         Assert.Null(ConnectionValidation.Error(Ssh(new SshSettings { JumpPort = 0 })));
         Assert.Null(SshOptions.LaunchArguments(new SshSettings { IdentityFile = "key\nfile" }));
     }
+
+    [Fact]
+    public void EnvironmentPointsSshAtTheHelper()
+    {
+        var inherited = new Dictionary<string, string> { ["PATH"] = @"C:\Windows", ["MRM_ASKPASS_PIPE"] = "forged", ["SSH_ASKPASS"] = "evil.exe", ["Home"] = "h" };
+
+        var env = SshLaunch.BuildEnvironment(inherited, @"C:\Program Files\App\mrm-askpass.exe", "mrm-ap-1");
+        Assert.Equal(@"C:\Program Files\App\mrm-askpass.exe", env["SSH_ASKPASS"]);
+        Assert.Equal(("force", "mrm-ap-1", "xterm-256color", "h"), (env["SSH_ASKPASS_REQUIRE"], env["MRM_ASKPASS_PIPE"], env["TERM"], env["HOME"]));
+        Assert.Equal(@"C:\Windows", env["PATH"]);
+
+        // A helper path ssh may not pass intact is named bare and found through PATH.
+        var unicode = SshLaunch.BuildEnvironment(inherited, @"C:\Kullanıcı\mrm-askpass.exe", "p");
+        Assert.Equal("mrm-askpass.exe", unicode["SSH_ASKPASS"]);
+        Assert.Equal(@"C:\Kullanıcı;C:\Windows", unicode["PATH"]);
+
+        var block = SshLaunch.EnvironmentBlock(new Dictionary<string, string> { ["b"] = "2", ["A"] = "1" });
+        Assert.Equal("A=1\0b=2\0\0", block);
+        Assert.Equal("ssh.exe \"\" \"a b\" \"q\\\"\"", SshLaunch.CommandLine("ssh.exe", ["", "a b", "q\""]));
+    }
 }

@@ -14,18 +14,10 @@ internal sealed class TestFolder : IDisposable
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
 
+    public MemoryVaultKeyStore Keys { get; } = new();
+
     /// <summary>A store over the per-user data folder under this folder, as the program makes it.</summary>
     public ConnectionStore Store(int saveDelayMs = Timeout.Infinite) =>
-        new(AppPaths.Create(Path, testStorePath: null), new MemoryKeyStore(), ConnectionTrust.InMemory(),
+        new(AppPaths.Create(Path, testStorePath: null), Keys, ConnectionTrust.InMemory(),
             action => action(), watchFiles: false, saveDelayMs);
-}
-
-/// <summary>Keeps the remembered vault key in memory.</summary>
-internal sealed class MemoryKeyStore : IVaultKeyStore
-{
-    private byte[]? _key;
-
-    public byte[]? Load() => _key;
-
-    public void Save(byte[] key) => _key = key;
 }
