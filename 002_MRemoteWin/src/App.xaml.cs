@@ -16,15 +16,23 @@ public partial class App : Application
     {
         base.OnStartup(e);
         StartupFile = e.Args.FirstOrDefault();
-        Paths = AppPaths.Create(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            testStorePath: TestStorePath());
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        // The legacy folder's data is taken over once, before any path of this program is used;
+        // a test store never takes it. A failed import is tried again at the next start.
+        Exception? importFailed = null;
+        if (string.IsNullOrEmpty(TestStorePath()))
+        {
+            try { LegacyImport.Run(appData); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { importFailed = ex; }
+        }
+        Paths = AppPaths.Create(appData, testStorePath: TestStorePath());
         // The data folder must exist before settings, crash log and log store are read or written.
         Directory.CreateDirectory(Paths.DataDirectory);
         // Language is applied before any window or themed resource is created, so the main window
         // builds its text in the chosen culture.
         Localization.Apply(AppSettings.Load(Paths.SettingsPath).Language);
         CrashLog.Install(this, Paths.CrashLogPath);
+        if (importFailed is not null) CrashLog.Write(Paths.CrashLogPath, importFailed);
         Theme.Initialize(Paths.SettingsPath);
         AppLog.Start(Paths);
         var main = new MainWindow();

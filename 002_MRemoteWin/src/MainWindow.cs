@@ -56,7 +56,7 @@ public partial class MainWindow : FluentWindow
             () => TrustFile.Load(paths.TrustPath),
             approved => TrustFile.Save(paths.TrustPath, approved));
         // Store callbacks are marshalled back to the UI thread.
-        var store = new ConnectionStore(paths, keys, trust, dispatch: action => Dispatcher.BeginInvoke(action));
+        var store = new ConnectionStore(paths, keys, trust, post: action => Dispatcher.BeginInvoke(action));
         var history = new FileHistory(paths.IsTestStore ? null : paths.SettingsPath);
         history.Launch(store, App.StartupFile);
         var logs = new LogsOptions(

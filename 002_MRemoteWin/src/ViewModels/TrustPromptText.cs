@@ -8,9 +8,9 @@ public static class TrustPromptText
     {
         var details = risks.Select(risk => risk.Kind switch
         {
-            RiskKind.Ssh => string.Format(Strings.TrustSsh, ConnectionTrust.PromptText(string.Join(", ", risk.Options), 300)) +
+            RiskKind.SshOptions => string.Format(Strings.TrustSsh, ConnectionTrust.PromptText(string.Join(", ", risk.Options), 300)) +
                 "\n" + string.Format(Strings.TrustSshArguments, ConnectionTrust.PromptText(item.Ssh.ExtraArguments, 300)),
-            RiskKind.FileSharing => Strings.TrustDrives,
+            RiskKind.DrivesShared => Strings.TrustDrives,
             _ => Strings.TrustCertificate,
         }).Append(Strings.TrustFooter);
         return (string.Format(Strings.TrustTitle, ConnectionTrust.PromptText(item.Name, 80)), string.Join("\n\n", details));
