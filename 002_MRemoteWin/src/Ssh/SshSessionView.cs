@@ -85,7 +85,8 @@ internal sealed class SshSessionView : ISessionView
             return;
         }
 
-        var responder = new AskPassResponder(_session.Credentials.Password, AskUser);
+        // The stored password is never typed into a jump host's prompt.
+        var responder = AskPassResponder.ForConnection(_session.Connection.Ssh, () => _session.Credentials.Password, AskUser);
         _askPass = new AskPassServer(responder.AnswerAsync);
 
         var environment = SshLaunch.BuildEnvironment(
