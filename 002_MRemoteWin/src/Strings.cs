@@ -16,6 +16,11 @@ public static class Strings
     public static string LogBridgeFailed => "Moving to the installed version failed: {0}";
     public static string Ok => "OK";
     public static string Cancel => "Cancel";
+    public static string RdpFatalError => "The RDP control failed (error {0}).";
+    public static string RdpLoggedOn => "Logged on.";
+    public static string RdpLogonError => "The logon failed (error {0}).";
+    public static string RdpMissing => "The Remote Desktop control is not installed on this computer.";
+    public static string RdpStartFailed => "The RDP connection could not be started: {0}";
     public static string RdpReasonCode => "Disconnected (reason {0}).";
     public static string Save => "Save";
     public static string SshBadHost => "The host, user name or SSH options cannot be passed to ssh as written.";
