@@ -1,0 +1,66 @@
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using MRemoteWin.ViewModels;
+
+namespace MRemoteWin.Views;
+
+/// <summary>The tabs of the active panel: each activates its session, and its × closes it.</summary>
+public sealed class TabRow : UserControl
+{
+    readonly StackPanel _list = new() { Orientation = Orientation.Horizontal };
+    MainViewModel? _vm;
+
+    public TabRow()
+    {
+        Content = new ScrollViewer { Content = _list, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
+    }
+
+    void Attach(MainViewModel? vm)
+    {
+        if (_vm is not null)
+        {
+            _vm.Tabs.CollectionChanged -= OnTabsChanged;
+            _vm.PropertyChanged -= OnPropertyChanged;
+        }
+        _vm = vm;
+        if (vm is not null)
+        {
+            vm.Tabs.CollectionChanged += OnTabsChanged;
+            vm.PropertyChanged += OnPropertyChanged;
+        }
+        Rebuild();
+    }
+
+    void OnTabsChanged(object? sender, NotifyCollectionChangedEventArgs e) => Rebuild();
+
+    void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MainViewModel.ActiveTab)) Rebuild();
+    }
+
+    void Rebuild()
+    {
+        _list.Children.Clear();
+        if (_vm is not { } vm) return;
+        foreach (var tab in vm.Tabs)
+        {
+            var close = new Button { Content = "\u00D7", Padding = new Thickness(4, 0, 4, 0), Margin = new Thickness(6, 0, 0, 0), ToolTip = Strings.Close };
+            close.Click += (_, _) => vm.CloseTab(tab);
+            var state = new TextBlock { Margin = new Thickness(6, 0, 0, 0), Opacity = 0.7 };
+            state.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(TabViewModel.StateText)) { Source = tab });
+            var button = new Button
+            {
+                Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = tab.Title }, state, close } },
+                Padding = new Thickness(8, 4, 8, 4),
+                Margin = new Thickness(0, 0, 2, 0),
+                FontWeight = tab.IsActive ? FontWeights.Bold : FontWeights.Normal,
+                ContextMenu = ContextMenus.Tab(vm, tab),
+            };
+            button.Click += (_, _) => vm.ActivateTab(tab);
+            _list.Children.Add(button);
+        }
+    }
+}
