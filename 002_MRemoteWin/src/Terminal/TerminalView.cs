@@ -344,7 +344,7 @@ public sealed class TerminalView : FrameworkElement, IDisposable
             Key.End => cursor + "F",
             Key.Enter => "\r",
             Key.Back => "\x7f",
-            Key.Tab => "\t",
+            Key.Tab when !control => "\t",
             Key.Escape => "\x1b",
             Key.Insert => "\x1b[2~",
             Key.Delete => "\x1b[3~",
