@@ -89,6 +89,10 @@ public static class Strings
     public static string RestoreVaultPassword => "The master password of that vault:";
     public static string RestoreVaultPrompt => "Restore the vault as it was saved at:";
     public static string Revert => "Revert";
+    public static string VncConnectedTo => "Connected to {0}.";
+    public static string WebFailed => "The page could not be opened ({0}).";
+    public static string WebNoAddress => "The host is not a web address this window can open.";
+    public static string WebStartFailed => "The web view could not be started: {0}";
     public static string BridgeFailedMessage => "Moving to the installed version failed: {0}\nYou can install it yourself from {1}.";
     public static string BridgeFailedTitle => "Move failed";
     public static string BridgeLater => "Later";

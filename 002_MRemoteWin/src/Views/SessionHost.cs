@@ -3,7 +3,10 @@ using System.Windows.Controls;
 using MRemoteWin.Core;
 using MRemoteWin.Rdp;
 using MRemoteWin.Ssh;
+using MRemoteWin.Terminal;
 using MRemoteWin.ViewModels;
+using MRemoteWin.Vnc;
+using MRemoteWin.Web;
 
 namespace MRemoteWin.Views;
 
@@ -80,6 +83,10 @@ public sealed class SessionHost : UserControl, IDisposable
     {
         ConnectionProtocol.Ssh => new SshSessionView(session),
         ConnectionProtocol.Rdp => new RdpSessionView(session),
+        ConnectionProtocol.Vnc => new VncSessionView(session),
+        ConnectionProtocol.Telnet or ConnectionProtocol.Raw => new TcpTerminalSessionView(session),
+        ConnectionProtocol.Http or ConnectionProtocol.Https => new WebSessionView(session),
+        // External-program connections have no view here.
         _ => null,
     };
 
