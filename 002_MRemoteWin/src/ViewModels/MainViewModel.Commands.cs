@@ -49,6 +49,7 @@ public sealed partial class MainViewModel
     void CreateCommands()
     {
         Properties = new PropertiesViewModel(Store, EnsureVaultForWrite);
+        CreateToolCommands();
         Tree.SelectionChanged += () => Properties.Load(Selected);
         Store.Reloaded += () => Properties.Load(Selected);
 

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using MRemoteWin.Core;
 using MRemoteWin.ViewModels;
 
 namespace MRemoteWin.Views;
@@ -22,10 +23,30 @@ internal static class ContextMenus
                      MainMenu.Item(Strings.Delete, vm.DeleteCommand, "Del"),
                      MainMenu.Item(Strings.MenuSort, vm.SortCommand),
                      new Separator(),
+                     MainMenu.Item(Strings.MenuTestConnection, vm.TestConnectionCommand),
+                     MainMenu.Item(Strings.MenuFileTransfer, vm.FileTransferCommand),
+                     Tools(vm),
+                     new Separator(),
                      MainMenu.Item(Strings.MenuExport, vm.ExportCommand),
                  })
             menu.Items.Add(entry);
         return menu;
+    }
+
+    /// <summary>The external tools, read when the submenu opens, to run on the selected connection.</summary>
+    static MenuItem Tools(MainViewModel vm)
+    {
+        var tools = MainMenu.Group(Strings.MenuExternalTools, new Separator());
+        tools.SubmenuOpened += (_, e) =>
+        {
+            if (e.OriginalSource != tools) return;
+            tools.Items.Clear();
+            foreach (var tool in vm.Tools()?.Tools ?? [])
+                tools.Items.Add(MainMenu.Item(tool.Name, new RelayCommand(() => vm.RunTool(tool), () => vm.TestConnectionCommand.CanExecute(null))));
+            if (tools.Items.Count > 0) tools.Items.Add(new Separator());
+            tools.Items.Add(MainMenu.Item(Strings.MenuManageTools, vm.ExternalToolsCommand));
+        };
+        return tools;
     }
 
     public static ContextMenu Tab(MainViewModel vm, TabViewModel tab)

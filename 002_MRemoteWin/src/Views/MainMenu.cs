@@ -44,6 +44,7 @@ internal static class MainMenu
         foreach (var entry in new object[]
                  {
                      file, edit, vault, sessions, new Separator(),
+                     Item(Strings.MenuManageTools, vm.ExternalToolsCommand),
                      Item(Strings.MenuSettings, vm.SettingsCommand),
                      Item(Strings.MenuCheckUpdates, vm.CheckUpdatesCommand),
                      new Separator(),
