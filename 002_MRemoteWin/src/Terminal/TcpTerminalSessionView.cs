@@ -39,11 +39,7 @@ internal sealed class TcpTerminalSessionView : ISessionView
         try
         {
             _client = new TcpClient();
-            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token))
-            {
-                timeout.CancelAfter(TcpProbe.DefaultTimeout);
-                await _client.ConnectAsync(item.Host, item.Port, timeout.Token);
-            }
+            await TcpConnect.OpenAsync(item, _client, _stop.Token);
             _stream = _client.GetStream();
             _session.SetState(SessionState.Connected);
             _terminal.FocusTerminal();

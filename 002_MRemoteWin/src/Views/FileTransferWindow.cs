@@ -41,7 +41,7 @@ public sealed class FileTransferWindow : Window
         }
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
         var go = Action(Strings.SftpGo, () => _ = ListAsync(_path.Text));
-        var up = Action(Strings.SftpUp, () => _ = ListAsync(Parent(_path.Text)));
+        var up = Action(Strings.SftpUp, () => _ = ListAsync(ParentPath(_path.Text)));
         DockPanel.SetDock(up, Dock.Left);
         DockPanel.SetDock(go, Dock.Right);
         top.Children.Add(up);
@@ -150,7 +150,7 @@ public sealed class FileTransferWindow : Window
         AppLog.Store.Add(LogLevel.Warning, LogSource.Ssh, message, _connection.Id, _connection.Name);
     }
 
-    static string Parent(string path)
+    static string ParentPath(string path)
     {
         var trimmed = path.TrimEnd('/');
         var slash = trimmed.LastIndexOf('/');

@@ -75,11 +75,7 @@ internal sealed class VncSessionView : ISessionView
         try
         {
             _client = new TcpClient();
-            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token))
-            {
-                timeout.CancelAfter(TcpProbe.DefaultTimeout);
-                await _client.ConnectAsync(item.Host, item.Port, timeout.Token);
-            }
+            await TcpConnect.OpenAsync(item, _client, _stop.Token);
             _stream = _client.GetStream();
             var buffer = new byte[64 * 1024];
             int read;
