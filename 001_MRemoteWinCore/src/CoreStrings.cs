@@ -25,6 +25,8 @@ public static class CoreStrings
     public static string ExternalToolPlaceholder => L("An external tool argument has an unknown or unclosed placeholder.", "Bir dış araç bağımsız değişkeninde bilinmeyen ya da kapanmamış bir yer tutucu var.");
     public static string ExternalToolUnsafeValue => L("The connection's host or user name cannot be passed to an external tool.", "Bağlantının sunucu adı ya da kullanıcı adı bir dış araca verilemez.");
     public static string ExternalToolsChanged => L("The external tools were changed elsewhere; reopen the list and try again.", "Dış araçlar başka bir yerde değiştirildi; listeyi yeniden açıp tekrar deneyin.");
+    public static string FileBusy => L("Another program is writing the file.", "Dosyayı başka bir program yazıyor.");
+    public static string FileChanged => L("The file was changed by someone else.", "Dosya başka biri tarafından değiştirildi.");
     public static string FileNotFound => L("The file does not exist.", "Dosya yok.");
     public static string FileUnreadable => L("The file could not be read: {0}", "Dosya okunamadı: {0}");
     public static string ImportFileFailed => L("{0} could not be imported: {1}", "{0} içe aktarılamadı: {1}");

@@ -6,9 +6,7 @@ namespace MRemoteWin.Core;
 /// like any other failed write.
 /// </summary>
 public sealed class SharedFileWriteException(SharedFileWriteErrorKind kind)
-    : IOException(kind == SharedFileWriteErrorKind.Busy
-        ? "Another program is writing the file."
-        : "The file was changed by someone else.")
+    : IOException(kind == SharedFileWriteErrorKind.Busy ? CoreStrings.FileBusy : CoreStrings.FileChanged)
 {
     public SharedFileWriteErrorKind Kind { get; } = kind;
 }
