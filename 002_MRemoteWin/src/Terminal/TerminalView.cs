@@ -19,6 +19,8 @@ public sealed class TerminalView : FrameworkElement, IDisposable
     private readonly Typeface _typeface = new("Consolas");
     private readonly double _fontSize = 14;
     private readonly StringBuilder _parameters = new();
+    /// <summary>What arrived before the first layout gave the screen its size.</summary>
+    private readonly StringBuilder _early = new();
     private char[][] _cells = [];
     private int _cols, _rows, _x, _y, _top, _bottom, _savedX, _savedY;
     private double _cellWidth, _cellHeight;
@@ -57,7 +59,12 @@ public sealed class TerminalView : FrameworkElement, IDisposable
 
     public void Write(string text)
     {
-        if (_disposed || _cols == 0) return;
+        if (_disposed) return;
+        if (_cols == 0)
+        {
+            _early.Append(text);
+            return;
+        }
         try
         {
             foreach (var c in text) Feed(c);
@@ -107,6 +114,10 @@ public sealed class TerminalView : FrameworkElement, IDisposable
         {
             _ready = true;
             Ready?.Invoke(cols, rows);
+            if (_early.Length == 0) return;
+            var early = _early.ToString();
+            _early.Clear();
+            Write(early);
         }
     }
 

@@ -24,7 +24,6 @@ public sealed class PropertiesViewModel : ObservableObject
     public bool IsConnection => _item is { IsFolder: false };
     public bool IsSsh => _item is { IsFolder: false, Proto: ConnectionProtocol.Ssh };
     public bool IsRdp => _item is { IsFolder: false, Proto: ConnectionProtocol.Rdp };
-    public bool HasPassword => _item is not null && _store.VaultUnlocked && _store.HasPassword(_item.Id);
 
     public IReadOnlyList<ConnectionProtocol> Protocols { get; } = ConnectionProtocols.All;
     public IReadOnlyList<RdpResolution> Resolutions { get; } = Enum.GetValues<RdpResolution>();
