@@ -59,7 +59,7 @@ public sealed partial class MainViewModel
         DeleteCommand = new RelayCommand(Delete, () => Selected is not null);
         DuplicateCommand = new RelayCommand(() => Focus(Store.Duplicate(Selected!.Value)), () => Selected is not null);
         CopyCommand = new RelayCommand(() => Store.Copy([Selected!.Value]), () => Selected is not null);
-        PasteCommand = new RelayCommand(() => Focus(Store.Paste(Selected).FirstOrDefault()), () => Store.CanPaste);
+        PasteCommand = new RelayCommand(() => Focus(Store.Paste(Selected) is [var first, ..] ? first : null), () => Store.CanPaste);
         SortCommand = new RelayCommand(() => Store.Sort(Store.TargetFolder(Selected), recursive: false));
         UndoCommand = new RelayCommand(() => Focus(Store.Undo()), () => Store.CanUndo);
         RedoCommand = new RelayCommand(() => Focus(Store.Redo()), () => Store.CanRedo);
