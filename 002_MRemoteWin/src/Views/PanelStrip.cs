@@ -1,5 +1,4 @@
 using System.Collections.Specialized;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using MRemoteWin.ViewModels;
@@ -7,44 +6,21 @@ using MRemoteWin.ViewModels;
 namespace MRemoteWin.Views;
 
 /// <summary>The strip of session panels at the window's left edge; the active one is marked.</summary>
-public sealed class PanelStrip : UserControl
+public sealed class PanelStrip : RebuiltList
 {
     readonly StackPanel _list = new() { Margin = new Thickness(2) };
-    MainViewModel? _vm;
 
-    public PanelStrip()
+    public PanelStrip() : base(nameof(MainViewModel.ActivePanel))
     {
         Content = _list;
-        DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
     }
 
-    void Attach(MainViewModel? vm)
-    {
-        if (_vm is not null)
-        {
-            _vm.Panels.CollectionChanged -= OnPanelsChanged;
-            _vm.PropertyChanged -= OnPropertyChanged;
-        }
-        _vm = vm;
-        if (vm is not null)
-        {
-            vm.Panels.CollectionChanged += OnPanelsChanged;
-            vm.PropertyChanged += OnPropertyChanged;
-        }
-        Rebuild();
-    }
+    protected override INotifyCollectionChanged Source(MainViewModel vm) => vm.Panels;
 
-    void OnPanelsChanged(object? sender, NotifyCollectionChangedEventArgs e) => Rebuild();
-
-    void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainViewModel.ActivePanel)) Rebuild();
-    }
-
-    void Rebuild()
+    protected override void Rebuild(MainViewModel? vm)
     {
         _list.Children.Clear();
-        if (_vm is not { } vm) return;
+        if (vm is null) return;
         foreach (var panel in vm.Panels)
         {
             var button = new Button
@@ -60,5 +36,4 @@ public sealed class PanelStrip : UserControl
             _list.Children.Add(button);
         }
     }
-
 }

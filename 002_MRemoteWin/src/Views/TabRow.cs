@@ -1,5 +1,4 @@
 using System.Collections.Specialized;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using MRemoteWin.ViewModels;
@@ -7,44 +6,21 @@ using MRemoteWin.ViewModels;
 namespace MRemoteWin.Views;
 
 /// <summary>The tabs of the active panel: each activates its session, and its × closes it.</summary>
-public sealed class TabRow : UserControl
+public sealed class TabRow : RebuiltList
 {
     readonly StackPanel _list = new() { Orientation = Orientation.Horizontal };
-    MainViewModel? _vm;
 
-    public TabRow()
+    public TabRow() : base(nameof(MainViewModel.ActiveTab))
     {
         Content = new ScrollViewer { Content = _list, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
     }
 
-    void Attach(MainViewModel? vm)
-    {
-        if (_vm is not null)
-        {
-            _vm.Tabs.CollectionChanged -= OnTabsChanged;
-            _vm.PropertyChanged -= OnPropertyChanged;
-        }
-        _vm = vm;
-        if (vm is not null)
-        {
-            vm.Tabs.CollectionChanged += OnTabsChanged;
-            vm.PropertyChanged += OnPropertyChanged;
-        }
-        Rebuild();
-    }
+    protected override INotifyCollectionChanged Source(MainViewModel vm) => vm.Tabs;
 
-    void OnTabsChanged(object? sender, NotifyCollectionChangedEventArgs e) => Rebuild();
-
-    void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName == nameof(MainViewModel.ActiveTab)) Rebuild();
-    }
-
-    void Rebuild()
+    protected override void Rebuild(MainViewModel? vm)
     {
         _list.Children.Clear();
-        if (_vm is not { } vm) return;
+        if (vm is null) return;
         foreach (var tab in vm.Tabs)
         {
             var close = new Button { Content = "\u00D7", Padding = new Thickness(4, 0, 4, 0), Margin = new Thickness(6, 0, 0, 0), ToolTip = Strings.Close };
