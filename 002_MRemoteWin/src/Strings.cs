@@ -157,6 +157,9 @@ public static class Strings
     public static string Menu => L("Menu (Alt)", "Menü (Alt)");
     public static string MenuCheckUpdates => L("Check for updates", "Güncellemeleri denetle");
     public static string MenuSettings => L("Settings…", "Ayarlar…");
+    public static string ExtAppExited => L("{0} ended with exit code {1}.", "{0} {1} çıkış koduyla sona erdi.");
+    public static string ExtAppNotConfirmed => L("The program's command line was not confirmed, so it did not run.", "Programın komut satırı onaylanmadığı için çalıştırılmadı.");
+    public static string ExtAppToolMissing => L("There is no external tool named \"{0}\".", "\"{0}\" adında bir dış araç yok.");
     public static string ProtocolNotAvailable => L("{0} connections cannot be shown in this window.", "{0} bağlantıları bu pencerede gösterilemez.");
     public static string Reconnect => L("Reconnect", "Yeniden bağlan");
     public static string SettingsLanguage => L("Language", "Dil");
@@ -188,6 +191,7 @@ public static class Strings
     public static string RdpFatalError => L("The RDP control failed (error {0}).", "RDP denetimi başarısız oldu (hata {0}).");
     public static string RdpLoggedOn => L("Logged on.", "Oturum açıldı.");
     public static string RdpLogonError => L("The logon failed (error {0}).", "Oturum açma başarısız oldu (hata {0}).");
+    public static string RdpLogonNotice => L("Logon notice (code {0}).", "Oturum açma bildirimi (kod {0}).");
     public static string RdpMissing => L("The Remote Desktop control is not installed on this computer.", "Uzak Masaüstü denetimi bu bilgisayarda kurulu değil.");
     public static string RdpStartFailed => L("The RDP connection could not be started: {0}", "RDP bağlantısı başlatılamadı: {0}");
     public static string RdpReasonCode => L("Disconnected (reason {0}).", "Bağlantı kesildi (neden {0}).");

@@ -27,18 +27,33 @@ internal sealed class RdpSessionView : ISessionView
         _session = session;
         if (RdpClientHost.AvailableClassId() is not { } classId) return;
         _host = new RdpClientHost(classId) { Dock = System.Windows.Forms.DockStyle.Fill };
-        _host.Connected += () => _session.SetState(SessionState.Connected);
+        _host.Connected += () =>
+        {
+            // Each connection, the control's own reconnects too, starts without an earlier logon error.
+            _logonError = null;
+            _session.SetState(SessionState.Connected);
+        };
         _host.LoginComplete += () => Log(LogLevel.Info, Strings.RdpLoggedOn);
         _host.Disconnected += OnDisconnected;
         _host.LogonError += code =>
         {
+            // Continuing the logon (-2) and a logon warning (3) are notices, not failures.
+            if (code is -2 or 3)
+            {
+                Log(LogLevel.Info, string.Format(Strings.RdpLogonNotice, code));
+                return;
+            }
             _logonError = string.Format(Strings.RdpLogonError, code);
             Log(LogLevel.Warning, _logonError);
         };
         _host.FatalError += code => _session.Fail(string.Format(Strings.RdpFatalError, code));
         _pane.Child = _host;
         _pane.Loaded += (_, _) => Start();
-        _pane.SizeChanged += (_, _) => Resize();
+        _pane.SizeChanged += (_, _) =>
+        {
+            Start();
+            Resize();
+        };
     }
 
     public FrameworkElement Element => _pane;
@@ -51,15 +66,17 @@ internal sealed class RdpSessionView : ISessionView
             return;
         }
         _connectRequested = true;
-        // The control exists once the pane is loaded; the connection starts then.
-        if (_pane.IsLoaded) Start();
+        // The control exists once the pane is loaded, and the desktop's size is known once the
+        // pane has one (a tab in the background has none); the connection starts then.
+        Start();
     }
 
     public void FocusSession() => _host?.Focus();
 
     private void Start()
     {
-        if (_started || !_connectRequested || _disposed || _host is null) return;
+        if (_started || !_connectRequested || _disposed || _host is null
+            || !_pane.IsLoaded || _pane.ActualWidth < 1 || _pane.ActualHeight < 1) return;
         _started = true;
         try
         {

@@ -23,7 +23,8 @@ internal sealed class TcpTerminalSessionView : ISessionView
     {
         _session = session;
         _telnet = session.Connection.Proto == ConnectionProtocol.Telnet ? new TelnetFilter() : null;
-        _terminal.Input += text => Send(Encoding.UTF8.GetBytes(text));
+        // Telnet sends Enter as CR NUL; Raw sends it as it is.
+        _terminal.Input += text => Send(Encoding.UTF8.GetBytes(_telnet is null ? text : text.Replace("\r", "\r\0")));
         _terminal.Failed += message => _session.Fail(message);
     }
 

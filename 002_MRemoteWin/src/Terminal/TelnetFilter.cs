@@ -1,17 +1,22 @@
 namespace MRemoteWin.Terminal;
 
 /// <summary>
-/// The Telnet side of a terminal connection: option negotiation is taken out of the text, and every
-/// option the server offers or asks for is refused (DO is answered WONT, WILL is answered DONT).
+/// The Telnet side of a terminal connection: option negotiation is taken out of the text. The
+/// server's offer to echo and to suppress go-ahead is accepted (WILL is answered DO), so typed text
+/// is echoed back; every other option the server offers or asks for is refused (DO is answered
+/// WONT, WILL is answered DONT).
 /// </summary>
 internal sealed class TelnetFilter
 {
     private const byte Se = 240, Sb = 250, Will = 251, Wont = 252, Do = 253, Dont = 254, Iac = 255;
+    private const byte Echo = 1, SuppressGoAhead = 3;
 
     private enum State { Data, Command, Option, Subnegotiation, SubnegotiationIac }
 
     private State _state;
     private byte _command;
+    /// <summary>The options accepted and in force; an offer already in force is not answered again.</summary>
+    private readonly HashSet<byte> _accepted = [];
 
     /// <summary>Splits what arrived into the text to show and the answers to send back.</summary>
     public (byte[] Text, byte[] Reply) Receive(ReadOnlySpan<byte> bytes)
@@ -40,7 +45,12 @@ internal sealed class TelnetFilter
                     break;
                 case State.Option:
                     if (_command == Do) reply.AddRange([Iac, Wont, b]);
+                    else if (_command == Will && b is Echo or SuppressGoAhead)
+                    {
+                        if (_accepted.Add(b)) reply.AddRange([Iac, Do, b]);
+                    }
                     else if (_command == Will) reply.AddRange([Iac, Dont, b]);
+                    else if (_command == Wont && _accepted.Remove(b)) reply.AddRange([Iac, Dont, b]);
                     _state = State.Data;
                     break;
                 case State.Subnegotiation:

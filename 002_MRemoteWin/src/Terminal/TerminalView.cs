@@ -104,8 +104,12 @@ public sealed class TerminalView : FrameworkElement, IDisposable
             if (from >= 0 && from < old.Length)
                 Array.Copy(old[from], _cells[r], Math.Min(cols, old[from].Length));
         }
-        _y = Math.Clamp(_y - Math.Max(0, old.Length - rows), 0, rows - 1);
+        // The cursor and the saved cursor move with the kept rows and stay on the screen.
+        var shift = old.Length == 0 ? 0 : rows - old.Length;
+        _y = Math.Clamp(_y + shift, 0, rows - 1);
+        _savedY = Math.Clamp(_savedY + shift, 0, rows - 1);
         _x = Math.Min(_x, cols - 1);
+        _savedX = Math.Min(_savedX, cols - 1);
         (_cols, _rows, _top, _bottom) = (cols, rows, 0, rows - 1);
         InvalidateVisual();
         if (_disposed) return;
@@ -343,7 +347,8 @@ public sealed class TerminalView : FrameworkElement, IDisposable
     protected override void OnKeyDown(KeyEventArgs e)
     {
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
-        var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        // Windows reports AltGr as Ctrl+Alt; the text it types then arrives through OnTextInput.
+        var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
         var cursor = _applicationCursor ? "\x1bO" : "\x1b[";
         var sequence = key switch
         {

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using MRemoteWin.Core;
+using MRemoteWin.ExtApp;
 using MRemoteWin.Rdp;
 using MRemoteWin.Ssh;
 using MRemoteWin.Terminal;
@@ -11,16 +12,18 @@ using MRemoteWin.Web;
 namespace MRemoteWin.Views;
 
 /// <summary>
-/// One tab's pane: the session's view for its protocol, and over it the session's state and
-/// reason with Reconnect, Close and Logs while it is not connected.
+/// One tab's pane: the session's view for its protocol, and above it, in a row of its own while
+/// the session has ended, its state and reason with Reconnect, Close and Logs. The view stays
+/// visible under the row: native views (RDP, web) cannot be drawn over, and the terminal shows
+/// the log lines that tell why.
 /// </summary>
 public sealed class SessionHost : UserControl, IDisposable
 {
     readonly Session _session;
-    readonly Grid _root = new();
-    readonly Border _overlay;
-    readonly TextBlock _state = new() { FontSize = 16, HorizontalAlignment = HorizontalAlignment.Center };
-    readonly TextBlock _reason = new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 560, Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
+    readonly DockPanel _root = new();
+    readonly Border _ended;
+    readonly TextBlock _state = new() { FontSize = 16 };
+    readonly TextBlock _reason = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
     ISessionView? _view;
     bool _disposed;
 
@@ -33,25 +36,20 @@ public sealed class SessionHost : UserControl, IDisposable
             button.Click += (_, _) => run();
             return button;
         }
-        _overlay = new Border
+        var buttons = new StackPanel
         {
-            Child = new StackPanel
-            {
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center,
-                Children =
-                {
-                    _state, _reason,
-                    new StackPanel
-                    {
-                        Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0),
-                        Children = { Action(Strings.Reconnect, reconnect), Action(Strings.Close, close), Action(Strings.Logs, showLogs) },
-                    },
-                },
-            },
+            Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
+            Children = { Action(Strings.Reconnect, reconnect), Action(Strings.Close, close), Action(Strings.Logs, showLogs) },
         };
-        _overlay.SetResourceReference(Border.BackgroundProperty, "ApplicationBackgroundBrush");
-        _root.Children.Add(_overlay);
+        DockPanel.SetDock(buttons, Dock.Right);
+        _ended = new Border
+        {
+            Padding = new Thickness(12, 8, 8, 8),
+            Child = new DockPanel { Children = { buttons, new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _state, _reason } } } },
+        };
+        _ended.SetResourceReference(Border.BackgroundProperty, "ApplicationBackgroundBrush");
+        DockPanel.SetDock(_ended, Dock.Top);
+        _root.Children.Add(_ended);
         Content = _root;
         _session.StateChanged += OnStateChanged;
         _session.ReconnectRequested += OnReconnectRequested;
@@ -74,7 +72,8 @@ public sealed class SessionHost : UserControl, IDisposable
             _session.Fail(string.Format(Strings.ProtocolNotAvailable, ConnectionProtocols.Wire(_session.Connection.Proto)));
             return;
         }
-        _root.Children.Insert(0, _view.Element);
+        // The last child fills what the row leaves.
+        _root.Children.Add(_view.Element);
         // Connected before the first layout, so a view that waits for its size sees it.
         _view.Connect();
     }
@@ -86,7 +85,7 @@ public sealed class SessionHost : UserControl, IDisposable
         ConnectionProtocol.Vnc => new VncSessionView(session),
         ConnectionProtocol.Telnet or ConnectionProtocol.Raw => new TcpTerminalSessionView(session),
         ConnectionProtocol.Http or ConnectionProtocol.Https => new WebSessionView(session),
-        // External-program connections have no view here.
+        ConnectionProtocol.ExtApp => new ExternalAppSessionView(session),
         _ => null,
     };
 
@@ -103,8 +102,8 @@ public sealed class SessionHost : UserControl, IDisposable
     {
         if (_disposed) return;
         var state = _session.State;
-        // Only an ended session is covered; a connecting view is already shown.
-        _overlay.Visibility = state.Phase == SessionPhase.Disconnected ? Visibility.Visible : Visibility.Collapsed;
+        // Only an ended session has the row; a connecting view is already shown.
+        _ended.Visibility = state.Phase == SessionPhase.Disconnected ? Visibility.Visible : Visibility.Collapsed;
         _state.Text = Strings.StateDisconnected;
         _reason.Text = state.Reason ?? state.Note ?? "";
         _reason.Visibility = _reason.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -26,6 +26,7 @@ internal sealed class VncSessionView : ISessionView
     private WriteableBitmap? _bitmap;
     private TcpClient? _client;
     private NetworkStream? _stream;
+    private readonly Dictionary<System.Windows.Input.Key, uint> _pressed = [];
     private byte _buttons;
     private bool _disposed;
 
@@ -187,11 +188,16 @@ internal sealed class VncSessionView : ISessionView
             System.Windows.Input.Key.Apps => VncKeys.Menu,
             System.Windows.Input.Key.PrintScreen => VncKeys.PrintScreen,
             >= System.Windows.Input.Key.F1 and <= System.Windows.Input.Key.F24 => VncKeys.Function(key - System.Windows.Input.Key.F1 + 1),
-            // With Ctrl held no text arrives, so the letter itself is sent.
+            // With Ctrl held no text arrives, so the letter itself is sent; Ctrl+Alt is AltGr, whose
+            // text arrives through OnTextInput.
             >= System.Windows.Input.Key.A and <= System.Windows.Input.Key.Z when Keyboard.Modifiers.HasFlag(ModifierKeys.Control)
+                && !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)
                 => VncKeys.Character(new Rune('a' + (key - System.Windows.Input.Key.A))),
             _ => null,
         };
+        // A key up releases what its key down pressed, whatever the modifiers are by then.
+        if (!down) keysym = _pressed.Remove(key, out var released) ? released : null;
+        else if (keysym is { } pressed) _pressed[key] = pressed;
         if (keysym is not { } value) return;
         Send(Gesture(r => r.Key(value, down)));
         e.Handled = true;

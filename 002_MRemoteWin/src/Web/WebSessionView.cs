@@ -10,7 +10,7 @@ internal sealed class WebSessionView : ISessionView
 {
     private readonly Session _session;
     private readonly WebView2 _web = new();
-    private bool _disposed;
+    private bool _navigated, _disposed;
 
     public WebSessionView(Session session)
     {
@@ -21,7 +21,9 @@ internal sealed class WebSessionView : ISessionView
         };
         _web.NavigationCompleted += (_, e) =>
         {
-            if (_disposed) return;
+            // The first navigation decides; a page's own later navigations leave the state alone.
+            if (_disposed || _navigated) return;
+            _navigated = true;
             if (e.IsSuccess) _session.SetState(SessionState.Connected);
             else _session.Fail(string.Format(Strings.WebFailed, e.WebErrorStatus));
         };
