@@ -14,8 +14,6 @@ public sealed class FileHistory(string? settingsPath)
 
     public IReadOnlyList<string> Recent => _recent;
 
-    public event Action? Changed;
-
     /// <summary>Loads the file named on the command line, else the one open last, else the default file.</summary>
     public bool Launch(ConnectionStore store, string? startupFile)
     {
@@ -47,6 +45,5 @@ public sealed class FileHistory(string? settingsPath)
                 // The list still works for this run.
             }
         }
-        Changed?.Invoke();
     }
 }

@@ -87,6 +87,9 @@ public partial class MainWindow : FluentWindow
         _vm = new MainViewModel(store, dialogs, AppLog.Store, logs, history, SettingsOptions, updates);
         DataContext = _vm;
         SidePanel.DataContext = _vm;
+        // The taskbar and Alt+Tab show the same title as the title row.
+        SetBinding(TitleProperty, new System.Windows.Data.Binding(nameof(MainViewModel.Title)));
+        EmptyHint.Text = Strings.EmptyHint;
         foreach (var shortcut in _vm.Shortcuts)
             InputBindings.Add(new KeyBinding(shortcut.Command, shortcut.Key, shortcut.Modifiers));
         // Added after the view-model shortcuts, so NewDrawer copies these too.
@@ -96,6 +99,7 @@ public partial class MainWindow : FluentWindow
         TitleRow.TogglePinRequested += () => SetAutoHide(!_vm.SidebarAutoHide);
         // Must precede Loaded, which calls SetAutoHide and _policy.Toggle.
         SetUpDrawer();
+        ShowConnectionsState();
         TitleRow.ExitRequested += Close;
         PreviewKeyUp += OnAltReleased;
         HookTabs();
@@ -224,6 +228,7 @@ public partial class MainWindow : FluentWindow
             _hosts[tab.Id] = host;
             SessionPanes.Children.Add(host);
         }
+        EmptyHint.Visibility = _vm.HasTabs ? Visibility.Collapsed : Visibility.Visible;
         ShowActiveTab();
     }
 
@@ -304,7 +309,12 @@ public partial class MainWindow : FluentWindow
             TreeColumn.MinWidth = 200;
             TreeColumn.Width = _treeWidth;
         }
+        ShowConnectionsState();
     }
+
+    /// <summary>The Connections button is pressed while the pane is shown, docked or in the drawer.</summary>
+    void ShowConnectionsState() =>
+        TitleRow.ConnectionsShown = _vm.SidebarAutoHide ? _policy.IsOpen : SidePanel.Visibility == Visibility.Visible;
 
     /// <summary>
     /// Lets the policy cancel a pending timer without knowing about DispatcherTimer.
@@ -368,6 +378,7 @@ public partial class MainWindow : FluentWindow
             TreeColumn.Width = _treeWidth;
         }
         _vm.SidebarAutoHide = autoHide;
+        ShowConnectionsState();
     }
 
     ConnectionsDrawer NewDrawer()
@@ -384,6 +395,7 @@ public partial class MainWindow : FluentWindow
 
     void OnDrawerChanged()
     {
+        ShowConnectionsState();
         if (_drawer is null) return;
         if (_policy.IsOpen)
         {

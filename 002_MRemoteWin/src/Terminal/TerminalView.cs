@@ -364,8 +364,9 @@ public sealed class TerminalView : FrameworkElement, IDisposable
             Key.Escape => "\x1b",
             Key.Insert => "\x1b[2~",
             Key.Delete => "\x1b[3~",
-            Key.PageUp => "\x1b[5~",
-            Key.PageDown => "\x1b[6~",
+            // Ctrl+PageUp and Ctrl+PageDown change the panel.
+            Key.PageUp when !control => "\x1b[5~",
+            Key.PageDown when !control => "\x1b[6~",
             Key.F1 => "\x1bOP",
             Key.F2 => "\x1bOQ",
             Key.F3 => "\x1bOR",

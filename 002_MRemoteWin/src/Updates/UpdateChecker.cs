@@ -11,8 +11,6 @@ public sealed class UpdateChecker(IUpdateFeed feed, Dialogs dialogs, bool enable
 {
     bool _busy;
 
-    public bool Enabled => enabled;
-
     public Task CheckAtLaunchAsync() => enabled ? CheckAsync(atLaunch: true) : Task.CompletedTask;
 
     /// <summary>From the menu: also says when there is nothing new, or why no check is made.</summary>

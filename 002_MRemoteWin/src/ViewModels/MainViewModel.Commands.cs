@@ -32,6 +32,10 @@ public sealed partial class MainViewModel
     public RelayCommand RefreshPasswordsCommand { get; private set; } = null!;
     public RelayCommand RestoreConnectionsCommand { get; private set; } = null!;
     public RelayCommand RestoreVaultCommand { get; private set; } = null!;
+    public RelayCommand BackupConnectionsCommand { get; private set; } = null!;
+    public RelayCommand BackupVaultCommand { get; private set; } = null!;
+    public RelayCommand ExpandAllCommand { get; private set; } = null!;
+    public RelayCommand CollapseAllCommand { get; private set; } = null!;
     public RelayCommand CreateVaultCommand { get; private set; } = null!;
     public RelayCommand UnlockVaultCommand { get; private set; } = null!;
     public RelayCommand ChangeMasterPasswordCommand { get; private set; } = null!;
@@ -42,6 +46,8 @@ public sealed partial class MainViewModel
     public RelayCommand NextTabCommand { get; private set; } = null!;
     public RelayCommand PreviousTabCommand { get; private set; } = null!;
     public RelayCommand NewPanelCommand { get; private set; } = null!;
+    public RelayCommand NextPanelCommand { get; private set; } = null!;
+    public RelayCommand PreviousPanelCommand { get; private set; } = null!;
 
     /// <summary>The connection files opened before, for the File menu.</summary>
     public IReadOnlyList<string> RecentFiles => _history.Recent;
@@ -63,6 +69,8 @@ public sealed partial class MainViewModel
         SortCommand = new RelayCommand(() => Store.Sort(Store.TargetFolder(Selected), recursive: false));
         UndoCommand = new RelayCommand(() => Focus(Store.Undo()), () => Store.CanUndo);
         RedoCommand = new RelayCommand(() => Focus(Store.Redo()), () => Store.CanRedo);
+        ExpandAllCommand = new RelayCommand(() => Store.SetExpandedMany(ConnectionTree.AllIds(Store.Items), true));
+        CollapseAllCommand = new RelayCommand(() => Store.SetExpandedMany(ConnectionTree.AllIds(Store.Items), false));
 
         NewFileCommand = new RelayCommand(() => WithFile(_dialogs.SaveFile(Strings.NewFileName), Store.CreateFile));
         OpenFileCommand = new RelayCommand(() => WithFile(_dialogs.OpenFile(), Store.Open));
@@ -91,6 +99,8 @@ public sealed partial class MainViewModel
         });
         RestoreConnectionsCommand = new RelayCommand(RestoreConnections);
         RestoreVaultCommand = new RelayCommand(RestoreVault, () => Store.Backups.List(Store.Paths.VaultPath).Count > 0);
+        BackupConnectionsCommand = new RelayCommand(() => Backup(vault: false));
+        BackupVaultCommand = new RelayCommand(() => Backup(vault: true), () => Store.Vault.Exists);
 
         CreateVaultCommand = new RelayCommand(() => _dialogs.Vault(VaultPromptMode.Create), () => !Store.Vault.Exists);
         UnlockVaultCommand = new RelayCommand(() => _dialogs.Vault(VaultPromptMode.Unlock), () => Store.Vault.Exists && !Store.VaultUnlocked);
@@ -103,6 +113,8 @@ public sealed partial class MainViewModel
         NextTabCommand = new RelayCommand(() => Sessions.SelectNext(1), () => HasTabs);
         PreviousTabCommand = new RelayCommand(() => Sessions.SelectNext(-1), () => HasTabs);
         NewPanelCommand = new RelayCommand(() => Sessions.NewPanel());
+        NextPanelCommand = new RelayCommand(() => Sessions.SelectNextPanel(1), () => Panels.Count > 1);
+        PreviousPanelCommand = new RelayCommand(() => Sessions.SelectNextPanel(-1), () => Panels.Count > 1);
 
         Shortcuts =
         [
@@ -119,6 +131,8 @@ public sealed partial class MainViewModel
             new(ReconnectCommand, Key.F5, ModifierKeys.None),
             new(NextTabCommand, Key.Tab, ModifierKeys.Control),
             new(PreviousTabCommand, Key.Tab, ModifierKeys.Control | ModifierKeys.Shift),
+            new(NextPanelCommand, Key.PageDown, ModifierKeys.Control),
+            new(PreviousPanelCommand, Key.PageUp, ModifierKeys.Control),
         ];
     }
 
@@ -219,6 +233,18 @@ public sealed partial class MainViewModel
             _dialogs.Error(e.Error == VaultError.WrongPassword ? Strings.VaultWrongPassword : Strings.VaultCorrupt);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            _dialogs.Error(e.Message);
+        }
+    }
+
+    void Backup(bool vault)
+    {
+        try
+        {
+            _dialogs.Info(Strings.BackupTitle, Store.CreateBackup(vault) is { } version ? string.Format(Strings.BackupMade, Describe(version)) : Strings.BackupNone);
+        }
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             _dialogs.Error(e.Message);
         }

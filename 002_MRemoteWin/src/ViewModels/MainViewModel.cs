@@ -41,7 +41,8 @@ public sealed partial class MainViewModel : ObservableObject
         Sessions = new SessionManager(store, dialogs.ConfirmRisk, () => dialogs.Vault(VaultPromptMode.Unlock));
         Sessions.Sessions.CollectionChanged += (_, _) => SyncTabs();
         Sessions.PanelsChanged += SyncTabs;
-        Sessions.ActiveChanged += SyncActive;
+        // Another session may be active in another panel, so the tabs and panel follow as well.
+        Sessions.ActiveChanged += SyncTabs;
         store.ErrorRaised += message =>
         {
             log.Add(LogLevel.Error, LogSource.App, message);
@@ -54,8 +55,6 @@ public sealed partial class MainViewModel : ObservableObject
         OpenCommand = new RelayCommand(() => Open(Tree.Selected?.Id, newTab: false), () => Tree.Selected is { IsFolder: false });
         SettingsCommand = new RelayCommand(ShowSettings);
         CheckUpdatesCommand = new RelayCommand(() => _ = _updates.CheckNowAsync());
-        ShowConnectionsCommand = new RelayCommand(() => SidebarPane = ConnectionsPane);
-        ShowLogsCommand = new RelayCommand(() => SidebarPane = LogsPane);
         CreateCommands();
     }
 
@@ -107,8 +106,6 @@ public sealed partial class MainViewModel : ObservableObject
     public RelayCommand OpenCommand { get; }
     public RelayCommand SettingsCommand { get; }
     public RelayCommand CheckUpdatesCommand { get; }
-    public RelayCommand ShowConnectionsCommand { get; }
-    public RelayCommand ShowLogsCommand { get; }
 
     public void ReportLaunchError()
     {

@@ -43,6 +43,7 @@ public sealed class PropertiesViewModel : ObservableObject
     }
 
     /// <summary>Writes the edited copy, and a new password when one was typed.</summary>
+    /// <returns>True when everything typed was stored; false keeps the password box as it is.</returns>
     public bool Apply(string password)
     {
         if (_item is null) return false;
@@ -51,10 +52,15 @@ public sealed class PropertiesViewModel : ObservableObject
             Error = error;
             return false;
         }
+        // The name goes through the store's rule for names, which trims it and refuses a blank one.
+        _store.Rename(_item.Id, _item.Name);
+        _item.Name = _store.Item(_item.Id)?.Name ?? _item.Name;
         _store.UpdateProperties(_item);
-        if (password.Length > 0 && _ensureVault()) _store.SetPassword(password, _item.Id);
+        var stored = password.Length == 0 || _ensureVault();
+        if (password.Length > 0 && stored) _store.SetPassword(password, _item.Id);
         Load(_item.Id);
-        return true;
+        if (!stored) Error = Strings.PasswordNotStored;
+        return stored;
     }
 
     public string Name { get => _item?.Name ?? ""; set => Edit(i => i.Name = value); }

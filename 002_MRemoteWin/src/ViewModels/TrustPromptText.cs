@@ -11,6 +11,7 @@ public static class TrustPromptText
             RiskKind.SshOptions => string.Format(Strings.TrustSsh, ConnectionTrust.PromptText(string.Join(", ", risk.Options), 300)) +
                 "\n" + string.Format(Strings.TrustSshArguments, ConnectionTrust.PromptText(item.Ssh.ExtraArguments, 300)),
             RiskKind.DrivesShared => Strings.TrustDrives,
+            RiskKind.SmartCardsShared => Strings.TrustSmartCards,
             _ => Strings.TrustCertificate,
         }).Append(Strings.TrustFooter);
         return (string.Format(Strings.TrustTitle, ConnectionTrust.PromptText(item.Name, 80)), string.Join("\n\n", details));

@@ -14,6 +14,7 @@ public sealed class ConnectionsDrawer : Window
         ShowInTaskbar = false;
         ShowActivated = true;
         SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
         MouseEnter += (_, _) => PointerEntered?.Invoke();
         MouseLeave += (_, _) => PointerLeft?.Invoke();
         PreviewKeyDown += (_, e) =>

@@ -22,6 +22,8 @@ internal static class ContextMenus
                      MainMenu.Item(Strings.MenuPaste, vm.PasteCommand),
                      MainMenu.Item(Strings.Delete, vm.DeleteCommand, "Del"),
                      MainMenu.Item(Strings.MenuSort, vm.SortCommand),
+                     MainMenu.Item(Strings.MenuExpandAll, vm.ExpandAllCommand),
+                     MainMenu.Item(Strings.MenuCollapseAll, vm.CollapseAllCommand),
                      new Separator(),
                      MainMenu.Item(Strings.MenuTestConnection, vm.TestConnectionCommand),
                      MainMenu.Item(Strings.MenuFileTransfer, vm.FileTransferCommand),

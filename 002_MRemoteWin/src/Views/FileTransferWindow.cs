@@ -21,6 +21,9 @@ public sealed class FileTransferWindow : Window
     readonly ListBox _entries = new() { MinHeight = 220, DisplayMemberPath = nameof(SftpEntry.Name) };
     readonly ListBox _jobs = new() { MinHeight = 100 };
     readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap };
+    readonly TextBlock _paused = new() { Text = Strings.SftpPaused, VerticalAlignment = VerticalAlignment.Center };
+    /// <summary>The folder last listed; the entries shown and the uploads belong to it.</summary>
+    string? _folder;
     SftpProcess? _browser;
     SftpProcess? _running;
     bool _pumping, _closed;
@@ -55,7 +58,7 @@ public sealed class FileTransferWindow : Window
         var queue = new StackPanel
         {
             Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0),
-            Children = { Action(Strings.Cancel, Cancel), Action(Strings.SftpResume, Resume), Action(Strings.SftpClearFinished, () => { _queue.ClearFinished(); ShowJobs(); }) },
+            Children = { Action(Strings.Cancel, Cancel), Action(Strings.SftpResume, Resume), Action(Strings.SftpClearFinished, () => { _queue.ClearFinished(); ShowJobs(); }), _paused },
         };
         var layout = new DockPanel { Margin = new Thickness(12) };
         foreach (var (element, dock) in new (UIElement, Dock)[] { (top, Dock.Top), (_status, Dock.Bottom), (queue, Dock.Bottom), (_jobs, Dock.Bottom), (browse, Dock.Bottom) })
@@ -65,9 +68,10 @@ public sealed class FileTransferWindow : Window
         }
         layout.Children.Add(_entries);
         Content = layout;
+        ShowJobs();
         _entries.MouseDoubleClick += (_, _) =>
         {
-            if (_entries.SelectedItem is SftpEntry { IsDirectory: true } entry) _ = ListAsync(SftpClient.Child(entry.Name, _path.Text));
+            if (_entries.SelectedItem is SftpEntry { IsDirectory: true } entry && _folder is not null) _ = ListAsync(SftpClient.Child(entry.Name, _folder));
         };
         _path.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) _ = ListAsync(_path.Text); };
         Loaded += (_, _) => _ = StartAsync();
@@ -134,7 +138,7 @@ public sealed class FileTransferWindow : Window
         {
             var client = _browser.Client;
             var entries = await Task.Run(() => client.List(path));
-            _path.Text = path;
+            _path.Text = _folder = path;
             _entries.ItemsSource = entries;
             _status.Text = "";
         }
@@ -159,21 +163,21 @@ public sealed class FileTransferWindow : Window
 
     void Upload()
     {
+        // Nothing is queued before a folder was listed.
+        if (_folder is not { } folder) return;
         var dialog = new OpenFileDialog { Multiselect = true };
         if (dialog.ShowDialog(this) != true) return;
         foreach (var local in dialog.FileNames)
-            _queue.Enqueue(SftpDirection.Upload, local, SftpClient.Child(Path.GetFileName(local), _path.Text));
+            _queue.Enqueue(SftpDirection.Upload, local, SftpClient.Child(Path.GetFileName(local), folder));
         _ = PumpAsync();
     }
 
     void Download()
     {
-        if (_entries.SelectedItem is not SftpEntry { IsFile: true } entry) return;
+        if (_entries.SelectedItem is not SftpEntry { IsFile: true } entry || _folder is not { } folder) return;
         var dialog = new SaveFileDialog { FileName = SftpClient.SuggestedLocalName(entry.Name) };
         if (dialog.ShowDialog(this) != true) return;
-        // The picker already asked about replacing the file.
-        if (File.Exists(dialog.FileName)) File.Delete(dialog.FileName);
-        _queue.Enqueue(SftpDirection.Download, dialog.FileName, SftpClient.Child(entry.Name, _path.Text));
+        _queue.Enqueue(SftpDirection.Download, dialog.FileName, SftpClient.Child(entry.Name, folder));
         _ = PumpAsync();
     }
 
@@ -187,6 +191,7 @@ public sealed class FileTransferWindow : Window
     void Resume()
     {
         _queue.Resume();
+        ShowJobs();
         _ = PumpAsync();
     }
 
@@ -237,7 +242,8 @@ public sealed class FileTransferWindow : Window
                 Dispatcher.InvokeAsync(ShowJobs);
             }
             if (job.Direction == SftpDirection.Upload) process.Client.Upload(job.Local, job.Remote, overwrite: false, Progress);
-            else process.Client.Download(job.Remote, job.Local, overwrite: false, Progress);
+            // The picker already asked about replacing the file; the old one stays until the new one is complete.
+            else process.Client.Download(job.Remote, job.Local, overwrite: true, Progress);
         }
         finally
         {
@@ -250,6 +256,7 @@ public sealed class FileTransferWindow : Window
         var selected = (_jobs.SelectedItem as JobRow)?.Job.Id;
         _jobs.ItemsSource = _queue.Jobs.Select(j => new JobRow(j)).ToList();
         _jobs.SelectedItem = _jobs.Items.OfType<JobRow>().FirstOrDefault(r => r.Job.Id == selected);
+        _paused.Visibility = _queue.Paused ? Visibility.Visible : Visibility.Collapsed;
     }
 
     sealed record JobRow(SftpJob Job)

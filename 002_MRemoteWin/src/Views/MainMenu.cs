@@ -22,7 +22,9 @@ internal static class MainMenu
             Item(Strings.MenuRefreshPasswords, vm.RefreshPasswordsCommand),
             new Separator(),
             Item(Strings.MenuRestoreConnections, vm.RestoreConnectionsCommand),
-            Item(Strings.MenuRestoreVault, vm.RestoreVaultCommand));
+            Item(Strings.MenuRestoreVault, vm.RestoreVaultCommand),
+            Item(Strings.MenuBackupConnections, vm.BackupConnectionsCommand),
+            Item(Strings.MenuBackupVault, vm.BackupVaultCommand));
         var edit = Group(Strings.MenuEdit,
             Item(Strings.MenuNewConnection, vm.NewConnectionCommand, "Ctrl+N"),
             Item(Strings.NewFolder, vm.NewFolderCommand, "Ctrl+Shift+N"),
@@ -39,7 +41,9 @@ internal static class MainMenu
             Item(Strings.MenuNextTab, vm.NextTabCommand, "Ctrl+Tab"),
             Item(Strings.MenuPreviousTab, vm.PreviousTabCommand, "Ctrl+Shift+Tab"),
             Item(Strings.Close, vm.CloseTabCommand, "Ctrl+W"),
-            Item(Strings.NewPanel, vm.NewPanelCommand));
+            Item(Strings.NewPanel, vm.NewPanelCommand),
+            Item(Strings.MenuNextPanel, vm.NextPanelCommand, "Ctrl+PageDown"),
+            Item(Strings.MenuPreviousPanel, vm.PreviousPanelCommand, "Ctrl+PageUp"));
         var menu = new ContextMenu();
         foreach (var entry in new object[]
                  {

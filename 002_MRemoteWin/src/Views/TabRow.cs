@@ -5,14 +5,32 @@ using MRemoteWin.ViewModels;
 
 namespace MRemoteWin.Views;
 
-/// <summary>The tabs of the active panel: each activates its session, and its × closes it.</summary>
+/// <summary>
+/// The tabs of the active panel: each activates its session, and its × closes it. A tab dragged
+/// onto another tab is placed before it; dropped on the row's free space, it goes last.
+/// </summary>
 public sealed class TabRow : RebuiltList
 {
     readonly StackPanel _list = new() { Orientation = Orientation.Horizontal };
+    Point _dragStart;
+    TabViewModel? _dragged;
 
     public TabRow() : base(nameof(MainViewModel.ActiveTab))
     {
-        Content = new ScrollViewer { Content = _list, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        var row = new ScrollViewer
+        {
+            Content = _list, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            AllowDrop = true, Background = System.Windows.Media.Brushes.Transparent,
+        };
+        row.Drop += (_, e) => Drop(e, null);
+        Content = row;
+    }
+
+    void Drop(DragEventArgs e, TabViewModel? before)
+    {
+        if (DataContext is not MainViewModel vm || e.Data.GetData(typeof(Guid)) is not Guid id) return;
+        vm.Sessions.Reorder(id, before?.Id);
+        e.Handled = true;
     }
 
     protected override INotifyCollectionChanged Source(MainViewModel vm) => vm.Tabs;
@@ -36,6 +54,17 @@ public sealed class TabRow : RebuiltList
                 ContextMenu = ContextMenus.Tab(vm, tab),
             };
             button.Click += (_, _) => vm.ActivateTab(tab);
+            button.AllowDrop = true;
+            button.Drop += (_, e) => Drop(e, tab);
+            button.PreviewMouseLeftButtonDown += (_, e) => (_dragStart, _dragged) = (e.GetPosition(this), tab);
+            button.PreviewMouseMove += (_, e) =>
+            {
+                if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || _dragged != tab) return;
+                var moved = e.GetPosition(this) - _dragStart;
+                if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+                _dragged = null;
+                DragDrop.DoDragDrop(button, new DataObject(typeof(Guid), tab.Id), DragDropEffects.Move);
+            };
             _list.Children.Add(button);
         }
     }
