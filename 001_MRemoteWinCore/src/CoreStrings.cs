@@ -22,6 +22,7 @@ public static class CoreStrings
     public static string ExportFailed => L("The export failed: {0}", "Dışa aktarma başarısız oldu: {0}");
     public static string ExternalToolBatch => L("Batch files cannot be used as external tools.", "Toplu iş dosyaları dış araç olarak kullanılamaz.");
     public static string ExternalToolInvalid => L("The external tool list is not valid.", "Dış araç listesi geçerli değil.");
+    public static string ExternalToolRejected => L("The external tool is not valid: it needs a name of 1 to 80 characters, its program as a full path, and arguments within the size limits.", "Dış araç geçerli değil: 1 ile 80 karakter arası bir ad, programın tam yolu ve boyut sınırları içinde bağımsız değişkenler gerekir.");
     public static string ExternalToolPlaceholder => L("An external tool argument has an unknown or unclosed placeholder.", "Bir dış araç bağımsız değişkeninde bilinmeyen ya da kapanmamış bir yer tutucu var.");
     public static string ExternalToolUnsafeValue => L("The connection's host or user name cannot be passed to an external tool.", "Bağlantının sunucu adı ya da kullanıcı adı bir dış araca verilemez.");
     public static string ExternalToolsChanged => L("The external tools were changed elsewhere; reopen the list and try again.", "Dış araçlar başka bir yerde değiştirildi; listeyi yeniden açıp tekrar deneyin.");
@@ -68,8 +69,8 @@ public static class CoreStrings
     public static string ReadOnlyUnsaved => L("{0} is read-only; your changes are not saved. Use Save As to keep them.", "{0} salt okunur; değişiklikleriniz kaydedilmedi. Saklamak için Farklı Kaydet'i kullanın.");
     public static string ReadOnlyUseSaveAs => L("{0} is read-only; use Save As.", "{0} salt okunur; Farklı Kaydet'i kullanın.");
     public static string RecoveryChanged => L("The file changed while the backup was being restored.", "Yedek geri yüklenirken dosya değişti.");
-    public static string RecoveryFailed => L("The backup could not be restored.", "Yedek geri yüklenemedi.");
-    public static string RecoveryNeedsSave => L("Save or discard your changes before restoring a backup.", "Bir yedeği geri yüklemeden önce değişikliklerinizi kaydedin ya da bırakın.");
+    public static string RecoveryFailed => L("The change could not be made.", "Değişiklik yapılamadı.");
+    public static string RecoveryNeedsSave => L("This can be done only while the connection file is saved and up to date.", "Bu yalnızca bağlantı dosyası kaydedilmiş ve güncelken yapılabilir.");
     public static string RememberKeyClearFailed => L("The remembered vault key could not be removed.", "Hatırlanan kasa anahtarı silinemedi.");
     public static string SaveAsFailed => L("{0} could not be saved: {1}", "{0} kaydedilemedi: {1}");
     public static string SaveFailed => L("The connections could not be saved: {0}", "Bağlantılar kaydedilemedi: {0}");

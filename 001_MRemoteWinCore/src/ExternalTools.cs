@@ -48,7 +48,7 @@ public sealed record ExternalToolLaunch(string Executable, string[] Arguments)
 public static class ExternalTools
 {
     private static readonly string[] Keys = ["host", "port", "username", "name", "protocol"];
-    private static FormatException Invalid() => new(CoreStrings.ExternalToolInvalid);
+    private static FormatException Invalid() => new(CoreStrings.ExternalToolRejected);
     /// <summary>
     /// Placeholders are {key}, and doubled braces "{{" and "}}" give literal braces; for example
     /// "{host}:{{x}}" with host "a" gives "a:{x}". An unknown key, an unclosed "{" or a lone "}"

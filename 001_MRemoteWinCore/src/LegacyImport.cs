@@ -12,9 +12,10 @@ public static class LegacyImport
     private static readonly string[] RequiredFiles = ["connections.json", "passwords.vault"];
 
     /// <summary>
-    /// Copies the files of the legacy data folder under <paramref name="appData"/> into this
-    /// program's folder, once: paths inside the copied JSON files are moved to the new folder, a
-    /// file already in the new folder is kept, and the marker left at the end stops later runs.
+    /// Copies the legacy data folder under <paramref name="appData"/> with all its subfolders into
+    /// this program's folder, once: paths inside the copied JSON files are moved to the new folder,
+    /// so every moved path names a copied file; a file already in the new folder is kept, and the
+    /// marker left at the end stops later runs.
     /// </summary>
     /// <returns>True when the import ran now.</returns>
     public static bool Run(string appData)
@@ -25,10 +26,11 @@ public static class LegacyImport
         if (File.Exists(marker) || !Directory.Exists(oldDir))
             return false;
         Directory.CreateDirectory(newDir);
-        foreach (var file in Directory.EnumerateFiles(oldDir))
+        foreach (var file in Directory.EnumerateFiles(oldDir, "*", SearchOption.AllDirectories))
         {
-            var name = Path.GetFileName(file);
+            var name = Path.GetRelativePath(oldDir, file);
             var target = Path.Combine(newDir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             if (File.Exists(target)
                 || !TryCopy(file, target, optional: !RequiredFiles.Contains(name, StringComparer.OrdinalIgnoreCase)))
                 continue;

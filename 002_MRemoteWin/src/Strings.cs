@@ -1,4 +1,6 @@
 using System.Globalization;
+using Microsoft.Web.WebView2.Core;
+using MRemoteWin.Core;
 
 namespace MRemoteWin;
 
@@ -199,6 +201,54 @@ public static class Strings
     public static string VaultForget => L("Forget the vault", "Kasayı unut");
     public static string VaultForgetConfirm => L("Forget the vault and every saved password in it? A backup of the vault file is kept.", "Kasa ve içindeki tüm kayıtlı parolalar unutulsun mu? Kasa dosyasının bir yedeği saklanır.");
     public static string VaultRemember => L("Remember on this computer", "Bu bilgisayarda hatırla");
+
+    public static string ConnectionFilter => L("Connection files (*.json)|*.json|All files (*.*)|*.*", "Bağlantı dosyaları (*.json)|*.json|Tüm dosyalar (*.*)|*.*");
+    public static string TextFilter => L("Text (*.txt)|*.txt", "Metin (*.txt)|*.txt");
+
+    public static string Level(LogLevel level) => level switch
+    {
+        LogLevel.Debug => L("Debug", "Hata ayıklama"),
+        LogLevel.Info => L("Info", "Bilgi"),
+        LogLevel.Warning => L("Warning", "Uyarı"),
+        _ => L("Error", "Hata"),
+    };
+
+    public static string Resolution(RdpResolution resolution) => resolution switch
+    {
+        RdpResolution.FitToWindow => L("Fit to the window", "Pencereye sığdır"),
+        RdpResolution.Fullscreen => L("Full screen", "Tam ekran"),
+        RdpResolution.SmartSize => L("Scaled to the window", "Pencereye ölçekle"),
+        RdpResolution.R1024x768 => "1024 × 768",
+        RdpResolution.R1280x1024 => "1280 × 1024",
+        _ => "1920 × 1080",
+    };
+
+    public static string SftpState(SftpJobState state) => state switch
+    {
+        SftpJobState.Queued => L("queued", "sırada"),
+        SftpJobState.Running => L("running", "sürüyor"),
+        SftpJobState.Cancelling => L("cancelling", "iptal ediliyor"),
+        SftpJobState.Completed => L("done", "bitti"),
+        SftpJobState.Failed => L("failed", "başarısız"),
+        _ => L("cancelled", "iptal edildi"),
+    };
+
+    /// <summary>Why a web page could not be opened, in the words of the WebView2 error.</summary>
+    public static string WebError(CoreWebView2WebErrorStatus status) => status switch
+    {
+        CoreWebView2WebErrorStatus.CertificateCommonNameIsIncorrect or CoreWebView2WebErrorStatus.CertificateExpired
+            or CoreWebView2WebErrorStatus.ClientCertificateContainsErrors or CoreWebView2WebErrorStatus.CertificateRevoked
+            or CoreWebView2WebErrorStatus.CertificateIsInvalid => L("the server's certificate is not valid", "sunucunun sertifikası geçerli değil"),
+        CoreWebView2WebErrorStatus.HostNameNotResolved => L("the host name was not found", "sunucu adı bulunamadı"),
+        CoreWebView2WebErrorStatus.Timeout => L("the server did not answer in time", "sunucu zamanında yanıt vermedi"),
+        CoreWebView2WebErrorStatus.ServerUnreachable or CoreWebView2WebErrorStatus.CannotConnect => L("the server could not be reached", "sunucuya ulaşılamadı"),
+        CoreWebView2WebErrorStatus.ConnectionAborted or CoreWebView2WebErrorStatus.ConnectionReset or CoreWebView2WebErrorStatus.Disconnected
+            => L("the connection was broken off", "bağlantı koptu"),
+        CoreWebView2WebErrorStatus.ValidAuthenticationCredentialsRequired or CoreWebView2WebErrorStatus.ValidProxyAuthenticationRequired
+            => L("the server asks for a sign-in", "sunucu oturum açılmasını istiyor"),
+        CoreWebView2WebErrorStatus.OperationCanceled => L("the page was cancelled", "sayfa iptal edildi"),
+        _ => string.Format(L("error {0}", "hata {0}"), (int)status),
+    };
 
     public static string Cancel => L("Cancel", "İptal");
     public static string RdpFatalError => L("The RDP control failed (error {0}).", "RDP denetimi başarısız oldu (hata {0}).");

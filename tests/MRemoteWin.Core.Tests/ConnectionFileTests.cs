@@ -178,6 +178,41 @@ public class ConnectionFileTests
     }
 
     [Fact]
+    public void EditReachesTheFileWithoutAnExplicitSave()
+    {
+        using var folder = new TestFolder();
+        var gate = new object();
+        using var store = folder.Store(saveDelayMs: 50, post: action => { lock (gate) action(); });
+        lock (gate)
+        {
+            store.LoadAtLaunch();
+            store.Create(new ConnectionItem("saved"), null);
+        }
+
+        // The file is written whole by a rename, so once it is there it is complete.
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(store.FilePath), TimeSpan.FromSeconds(15)));
+        Assert.Equal(["saved"], ConnectionFile.Read(store.FilePath).Items.Select(i => i.Name));
+    }
+
+    [Fact]
+    public void OutsideChangeIsLoadedWithoutAnExplicitCheck()
+    {
+        using var folder = new TestFolder();
+        var gate = new object();
+        using var store = folder.Store(watchFiles: true, post: action => { lock (gate) action(); });
+        Directory.CreateDirectory(store.Paths.DataDirectory);
+        File.WriteAllBytes(store.FilePath, ConnectionFile.Encode([new ConnectionItem("mine")], ConnectionFileFormat.Document));
+        lock (gate) store.LoadAtLaunch();
+
+        // Another program replaces the file whole, as a careful writer does.
+        var written = folder.File("theirs.json");
+        File.WriteAllBytes(written, ConnectionFile.Encode([new ConnectionItem("theirs")], ConnectionFileFormat.Document));
+        File.Move(written, store.FilePath, overwrite: true);
+
+        Assert.True(SpinWait.SpinUntil(() => { lock (gate) return store.Items.Select(i => i.Name).SequenceEqual(["theirs"]); }, TimeSpan.FromSeconds(15)));
+    }
+
+    [Fact]
     public void WriteWithAnExpectationRefusesAnotherRevision()
     {
         using var folder = new TestFolder();

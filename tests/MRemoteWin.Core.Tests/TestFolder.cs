@@ -16,8 +16,11 @@ internal sealed class TestFolder : IDisposable
 
     public MemoryVaultKeyStore Keys { get; } = new();
 
-    /// <summary>A store over the per-user data folder under this folder, as the program makes it.</summary>
-    public ConnectionStore Store(int saveDelayMs = Timeout.Infinite) =>
+    /// <summary>
+    /// A store over the per-user data folder under this folder, as the program makes it; by default
+    /// it neither saves by itself nor watches its file, so each test says when that happens.
+    /// </summary>
+    public ConnectionStore Store(int saveDelayMs = Timeout.Infinite, bool watchFiles = false, Action<Action>? post = null) =>
         new(AppPaths.Create(Path, testStorePath: null), Keys, ConnectionTrust.InMemory(),
-            action => action(), watchFiles: false, saveDelayMs);
+            post ?? (action => action()), watchFiles, saveDelayMs);
 }

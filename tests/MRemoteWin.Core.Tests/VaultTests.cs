@@ -102,6 +102,24 @@ public class VaultTests
         store.Create(new ConnectionItem("a"), null);
         store.SaveNow();
         var backup = store.CreateBackup(vault: false);
+        store.Create(new ConnectionItem("b"), null);
+        // Another writer holds the file, so the pending edit cannot be saved before the restore.
+        File.WriteAllText(SharedFileWrite.LockPath(store.FilePath), "");
+
+        var ex = Assert.Throws<InvalidOperationException>(() => store.RestoreConnections(backup.Id));
+        Assert.Equal(CoreStrings.RecoveryNeedsSave, ex.Message);
+        Assert.Equal(["a", "b"], store.Items.Select(i => i.Name));
+    }
+
+    [Fact]
+    public void RestoreOverAnOutsideChangeIsRefused()
+    {
+        using var folder = new TestFolder();
+        using var store = folder.Store();
+        store.LoadAtLaunch();
+        store.Create(new ConnectionItem("a"), null);
+        store.SaveNow();
+        var backup = store.CreateBackup(vault: false);
         File.WriteAllBytes(store.FilePath, ConnectionFile.Encode([], ConnectionFileFormat.LegacyArray));
 
         var ex = Assert.Throws<InvalidOperationException>(() => store.RestoreConnections(backup.Id));

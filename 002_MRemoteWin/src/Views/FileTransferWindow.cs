@@ -262,6 +262,6 @@ public sealed class FileTransferWindow : Window
     sealed record JobRow(SftpJob Job)
     {
         public override string ToString() =>
-            $"{(Job.Direction == SftpDirection.Upload ? "↑" : "↓")} {Path.GetFileName(Job.Local)}  {Job.State}  {Job.Transferred:N0}/{Job.Total:N0}{(Job.Error is null ? "" : "  " + Job.Error)}";
+            $"{(Job.Direction == SftpDirection.Upload ? "↑" : "↓")} {Path.GetFileName(Job.Local)}  {Strings.SftpState(Job.State)}  {Job.Transferred:N0}/{Job.Total:N0}{(Job.Error is null ? "" : "  " + Job.Error)}";
     }
 }

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using MRemoteWin.Core;
 using MRemoteWin.ViewModels;
 
 namespace MRemoteWin.Views;
@@ -49,7 +50,7 @@ public sealed class PropertiesEditor : UserControl
         Add(Text(Strings.FieldJumpHost, nameof(vm.JumpHost)), nameof(vm.IsSsh));
         Add(Text(Strings.FieldJumpUser, nameof(vm.JumpUser)), nameof(vm.IsSsh));
         Add(Text(Strings.FieldJumpPort, nameof(vm.JumpPort)), nameof(vm.IsSsh));
-        Add(Combo(Strings.FieldResolution, nameof(vm.Resolutions), nameof(vm.Resolution)), nameof(vm.IsRdp));
+        Add(Combo(Strings.FieldResolution, nameof(vm.Resolutions), nameof(vm.Resolution), Sidebar.Shown<RdpResolution>(Strings.Resolution)), nameof(vm.IsRdp));
         Add(Text(Strings.FieldColorDepth, nameof(vm.ColorDepth)), nameof(vm.IsRdp));
         Add(Check(Strings.FieldRedirectClipboard, nameof(vm.RedirectClipboard)), nameof(vm.IsRdp));
         Add(Check(Strings.FieldRedirectDrives, nameof(vm.RedirectDrives)), nameof(vm.IsRdp));
@@ -88,9 +89,9 @@ public sealed class PropertiesEditor : UserControl
         return box;
     }
 
-    static FrameworkElement Combo(string label, string itemsPath, string selectedPath)
+    static FrameworkElement Combo(string label, string itemsPath, string selectedPath, DataTemplate? shown = null)
     {
-        var box = new ComboBox();
+        var box = new ComboBox { ItemTemplate = shown };
         box.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
         box.SetBinding(Selector.SelectedItemProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
         return Labeled(label, box);

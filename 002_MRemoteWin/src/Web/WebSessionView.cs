@@ -25,7 +25,7 @@ internal sealed class WebSessionView : ISessionView
             if (_disposed || _navigated) return;
             _navigated = true;
             if (e.IsSuccess) _session.SetState(SessionState.Connected);
-            else _session.Fail(string.Format(Strings.WebFailed, e.WebErrorStatus));
+            else _session.Fail(string.Format(Strings.WebFailed, Strings.WebError(e.WebErrorStatus)));
         };
     }
 
