@@ -85,6 +85,10 @@ public class VaultTests
         Assert.True(store.VaultUnlocked);
         Assert.Equal("old", store.Password(id));
 
+        // A file changed from outside since it was loaded is not restored over.
+        File.WriteAllBytes(store.FilePath, ConnectionFile.Encode([], ConnectionFileFormat.LegacyArray));
+        Assert.Equal(CoreStrings.RecoveryChanged, Assert.Throws<InvalidOperationException>(() => store.RestoreConnections(connections.Id)).Message);
+
         // A damaged backup is refused and nothing changes.
         var path = Path.Combine(Directory.GetDirectories(Path.Combine(store.Paths.DataDirectory, "Recovery"))
             .Single(d => File.Exists(Path.Combine(d, connections.Id))), connections.Id);
@@ -109,20 +113,5 @@ public class VaultTests
         var ex = Assert.Throws<InvalidOperationException>(() => store.RestoreConnections(backup.Id));
         Assert.Equal(CoreStrings.RecoveryNeedsSave, ex.Message);
         Assert.Equal(["a", "b"], store.Items.Select(i => i.Name));
-    }
-
-    [Fact]
-    public void RestoreOverAnOutsideChangeIsRefused()
-    {
-        using var folder = new TestFolder();
-        using var store = folder.Store();
-        store.LoadAtLaunch();
-        store.Create(new ConnectionItem("a"), null);
-        store.SaveNow();
-        var backup = store.CreateBackup(vault: false);
-        File.WriteAllBytes(store.FilePath, ConnectionFile.Encode([], ConnectionFileFormat.LegacyArray));
-
-        var ex = Assert.Throws<InvalidOperationException>(() => store.RestoreConnections(backup.Id));
-        Assert.Equal(CoreStrings.RecoveryChanged, ex.Message);
     }
 }
