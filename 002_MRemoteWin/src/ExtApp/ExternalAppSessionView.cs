@@ -1,11 +1,11 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MRemoteWin.Core;
 using MRemoteWin.Logging;
+using MRemoteWin.ViewModels;
 using MRemoteWin.Views;
 
 namespace MRemoteWin.ExtApp;
@@ -43,18 +43,8 @@ internal sealed class ExternalAppSessionView : ISessionView
         if (_disposed) return;
         var item = _session.Connection;
         _name.Text = item.ExtApp ?? "";
-        ExternalTool? tool;
-        try
-        {
-            tool = new ExternalToolLibrary(App.Paths.ExternalToolsPath).Tools.FirstOrDefault(t => t.Name == item.ExtApp);
-        }
-        catch (Exception e) when (e is FormatException or IOException or UnauthorizedAccessException or JsonException
-                                       or KeyNotFoundException or InvalidOperationException)
-        {
-            _session.Fail(string.Format(Strings.ToolsUnreadable, e.Message));
-            return;
-        }
-        if (tool is null)
+        if (MainViewModel.ReadTools(App.Paths.ExternalToolsPath, null, _session.Fail) is not { } library) return;
+        if (library.Tools.FirstOrDefault(t => t.Name == item.ExtApp) is not { } tool)
         {
             _session.Fail(string.Format(Strings.ExtAppToolMissing, item.ExtApp));
             return;

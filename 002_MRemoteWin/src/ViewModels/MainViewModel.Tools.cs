@@ -76,16 +76,19 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>The tool list, or null with the reason shown when its file cannot be read.</summary>
-    public ExternalToolLibrary? Tools()
+    public ExternalToolLibrary? Tools() => ReadTools(Store.Paths.ExternalToolsPath, Store.Backups, _dialogs.Error);
+
+    /// <summary>The tool list in <paramref name="path"/>, or null with why it could not be read given to <paramref name="unreadable"/>.</summary>
+    internal static ExternalToolLibrary? ReadTools(string path, VersionedBackups? backups, Action<string> unreadable)
     {
         try
         {
-            return new ExternalToolLibrary(Store.Paths.ExternalToolsPath, Store.Backups);
+            return new ExternalToolLibrary(path, backups);
         }
         catch (Exception e) when (e is FormatException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException
                                        or KeyNotFoundException or InvalidOperationException)
         {
-            _dialogs.Error(string.Format(Strings.ToolsUnreadable, e.Message));
+            unreadable(string.Format(Strings.ToolsUnreadable, e.Message));
             return null;
         }
     }

@@ -12,8 +12,6 @@ namespace MRemoteWin.Views;
 public sealed class TabRow : RebuiltList
 {
     readonly StackPanel _list = new() { Orientation = Orientation.Horizontal };
-    Point _dragStart;
-    TabViewModel? _dragged;
 
     public TabRow() : base(nameof(MainViewModel.ActiveTab))
     {
@@ -56,15 +54,7 @@ public sealed class TabRow : RebuiltList
             button.Click += (_, _) => vm.ActivateTab(tab);
             button.AllowDrop = true;
             button.Drop += (_, e) => Drop(e, tab);
-            button.PreviewMouseLeftButtonDown += (_, e) => (_dragStart, _dragged) = (e.GetPosition(this), tab);
-            button.PreviewMouseMove += (_, e) =>
-            {
-                if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || _dragged != tab) return;
-                var moved = e.GetPosition(this) - _dragStart;
-                if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-                _dragged = null;
-                DragDrop.DoDragDrop(button, new DataObject(typeof(Guid), tab.Id), DragDropEffects.Move);
-            };
+            DragSource.Attach(button, _ => tab.Id);
             _list.Children.Add(button);
         }
     }
