@@ -93,16 +93,17 @@ public sealed class ConnectionStore : IDisposable
             Load(Paths.ConnectionsFile, atLaunch: true);
             return true;
         }
-        // A silent failure callback keeps the first error from being raised, so the user sees one
-        // combined fall-back message instead of two.
-        if (Load(preferredPath, atLaunch: false, _ => { }))
+        // A failure callback that only keeps the reason stops the first error from being raised, so
+        // the user sees one combined fall-back message instead of two.
+        string? reason = null;
+        if (Load(preferredPath, atLaunch: false, message => reason = message))
             return true;
-        var reason = LastError;
+        var previous = LastError;
         Load(Paths.ConnectionsFile, atLaunch: true);
-        // The default-file error is appended only when loading it produced a new error different
-        // from the preferred file's reason.
+        // The preferred file's reason follows; the default-file error is appended only when loading
+        // it produced a new error.
         Fail(string.Format(CoreStrings.LaunchFellBack, Path.GetFileName(preferredPath), Path.GetFullPath(preferredPath))
-             + (LastError != reason && LastError is not null ? "\n\n" + LastError : ""));
+             + "\n\n" + reason + (LastError != previous && LastError is not null ? "\n\n" + LastError : ""));
         return false;
     }
 

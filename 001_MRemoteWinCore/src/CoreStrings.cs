@@ -24,7 +24,7 @@ public static class CoreStrings
     public static string ExternalToolInvalid => L("The external tool list is not valid.", "Dış araç listesi geçerli değil.");
     public static string ExternalToolRejected => L("The external tool is not valid: it needs a name of 1 to 80 characters, its program as a full path, and arguments within the size limits.", "Dış araç geçerli değil: 1 ile 80 karakter arası bir ad, programın tam yolu ve boyut sınırları içinde bağımsız değişkenler gerekir.");
     public static string ExternalToolPlaceholder => L("An external tool argument has an unknown or unclosed placeholder.", "Bir dış araç bağımsız değişkeninde bilinmeyen ya da kapanmamış bir yer tutucu var.");
-    public static string ExternalToolUnsafeValue => L("The connection's host or user name cannot be passed to an external tool.", "Bağlantının sunucu adı ya da kullanıcı adı bir dış araca verilemez.");
+    public static string ExternalToolUnsafeValue => L("The connection's name, host or user name cannot be passed to an external tool.", "Bağlantının adı, sunucu adı ya da kullanıcı adı bir dış araca verilemez.");
     public static string ExternalToolsChanged => L("The external tools were changed elsewhere; reopen the list and try again.", "Dış araçlar başka bir yerde değiştirildi; listeyi yeniden açıp tekrar deneyin.");
     public static string FileBusy => L("Another program is writing the file.", "Dosyayı başka bir program yazıyor.");
     public static string FileChanged => L("The file was changed by someone else.", "Dosya başka biri tarafından değiştirildi.");

@@ -104,7 +104,7 @@ public static class ExternalTools
     {
         Validate(tool);
         if (item.IsFolder) throw Invalid();
-        if (!SafeValue(item.Host) || !SafeValue(username)) throw new FormatException(CoreStrings.ExternalToolUnsafeValue);
+        if (!SafeValue(item.Host) || !SafeValue(username) || !SafeValue(item.Name)) throw new FormatException(CoreStrings.ExternalToolUnsafeValue);
         // Batch files are rejected because Windows runs them through the command interpreter even
         // without shell execution.
         if (Path.GetExtension(tool.Executable).ToLowerInvariant() is ".bat" or ".cmd") throw new FormatException(CoreStrings.ExternalToolBatch);

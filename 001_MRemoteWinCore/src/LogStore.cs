@@ -174,7 +174,10 @@ public sealed partial class LogStore : IDisposable
                 // keep a week-old log alive.
                 if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file), "yyyy-MM-dd",
                     CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day) && day < cutoff)
-                    File.Delete(file);
+                {
+                    // A file held open elsewhere stays until the next start; the rest are still deleted.
+                    try { File.Delete(file); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+                }
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -54,7 +54,14 @@ public sealed class LogTail : IDisposable
 
             // A shorter file than the offset means ssh wrote a new log at this path, and
             // reading from the old offset would then skip the beginning of it forever.
-            if (stream.Length < _offset) _offset = 0;
+            if (stream.Length < _offset)
+            {
+                _offset = 0;
+                // The old log's unfinished last line is delivered as it is and its incomplete
+                // character dropped, so neither joins the first line of the new log.
+                _decoder.Reset();
+                if (_partial.Length > 0) Emit();
+            }
             // Reads only bytes written since the last poll; _offset counts bytes, not characters.
             stream.Seek(_offset, SeekOrigin.Begin);
             // Sized from the length at open time, so bytes appended during the read wait for the

@@ -117,11 +117,11 @@ public sealed class SessionManager
         this.store = store;
         this.confirmRisk = confirmRisk;
         this.unlockVault = unlockVault;
-        // Every session's password is dropped, including explicit ones; Reconnect restores it only
-        // for vault sessions.
+        // Every vault session's password is dropped and Reconnect restores it; explicit ones
+        // survive the lock.
         store.VaultLocked += () =>
         {
-            foreach (var session in Sessions)
+            foreach (var session in Sessions.Where(s => s.UsesVault))
                 session.DropPassword();
         };
     }

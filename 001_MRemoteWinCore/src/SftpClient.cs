@@ -74,9 +74,14 @@ public sealed class SftpClient : IDisposable
 
     {
 
-        // A disposed client always refuses to send; a cancelled transfer refuses everything except
-        // cleanup requests.
-        if (_cancelled || (_transferCancelled && !_cleaning)) throw new OperationCanceledException();
+        // A disposed client always refuses to send; a cancelled transfer refuses its next request
+        // that is not cleanup, once, so the client still works after it.
+        if (_cancelled) throw new OperationCanceledException();
+        if (_transferCancelled && !_cleaning)
+        {
+            _transferCancelled = false;
+            throw new OperationCanceledException();
+        }
 
     }
 

@@ -32,8 +32,8 @@ public partial class MainWindow : FluentWindow
     /// </summary>
     private readonly Dictionary<Guid, SessionHost> _hosts = new();
     /// <summary>
-    /// Set on each key down, so any key pressed after Alt clears it and a later Alt release does
-    /// not open the menu.
+    /// Set on each key down but a repeat, so any key pressed after Alt clears it and a later Alt
+    /// release does not open the menu.
     /// </summary>
     private bool _altAlone;
     private bool _startAutoHide;
@@ -258,7 +258,7 @@ public partial class MainWindow : FluentWindow
     protected override void OnPreviewKeyDown(KeyEventArgs e)
     {
         // Repeats are ignored so holding Alt still counts as one press.
-        _altAlone = e.Key == Key.System && e.SystemKey is Key.LeftAlt or Key.RightAlt && !e.IsRepeat;
+        if (!e.IsRepeat) _altAlone = e.Key == Key.System && e.SystemKey is Key.LeftAlt or Key.RightAlt;
         base.OnPreviewKeyDown(e);
     }
 

@@ -73,6 +73,7 @@ public class ConnectionHelpersTests
         Assert.Equal("""["/usr/bin/ping", "-c", "1", "web.example", "{literal}"]""", launch.Preview);
         Assert.Throws<FormatException>(() => ExternalTools.Prepare(tool with { Arguments = ["{pass}"] }, item, "ann"));
         Assert.Throws<FormatException>(() => ExternalTools.Prepare(tool, item, "-oEvil"));
+        Assert.Throws<FormatException>(() => ExternalTools.Prepare(tool with { Arguments = ["{name}"] }, new ConnectionItem("-oEvil", ConnectionProtocol.Ssh) { Host = "web.example" }, "ann"));
         Assert.Throws<FormatException>(() => ExternalTools.Prepare(tool with { Executable = @"C:\tools\run.cmd" }, item, "ann"));
         Assert.Throws<FormatException>(() => ExternalTools.Prepare(tool with { Executable = "ping" }, item, "ann"));
         Assert.DoesNotContain(launch.StartInfo().Environment.Keys, k => k.StartsWith("MRM_", StringComparison.OrdinalIgnoreCase));

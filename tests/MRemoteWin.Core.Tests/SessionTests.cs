@@ -116,5 +116,8 @@ public class SessionTests
         // Explicit credentials never come from the vault.
         var own = sessions.Open(item, newTab: true, new ResolvedCredentials("u", "", "given"))!;
         Assert.Equal("given", own.Credentials.Password);
+        store.LockVault();
+        sessions.Reconnect(own.Id);
+        Assert.Equal("given", own.Credentials.Password);
     }
 }

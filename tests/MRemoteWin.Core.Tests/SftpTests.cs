@@ -48,6 +48,8 @@ public class SftpTests
         Assert.Equal("alpha", File.ReadAllText(copy));
         Assert.Throws<SftpException>(() => client.Download(SftpClient.Child("a.txt", remote), copy, overwrite: false, (_, _) => { }));
 
+        // A cancelled transfer stops alone; the client keeps working.
+        Assert.Throws<OperationCanceledException>(() => client.Upload(local, SftpClient.Child("c.bin", remote), overwrite: false, (_, _) => client.CancelTransfer()));
         Assert.Null(client.Metadata(remote + "/missing"));
         var status = Assert.Throws<SftpException>(() => client.List(remote + "/missing"));
         Assert.Equal(SftpPacket.SSH_FX_NO_SUCH_FILE, status.Code);
