@@ -376,7 +376,7 @@ public static class ConnectionTree
     /// </summary>
     public static bool Sort(List<ConnectionItem> items, Guid? folderId, bool recursive)
     {
-        List<ConnectionItem>? list;
+        List<ConnectionItem> list;
         if (folderId is not { } id)
         {
             list = items;
@@ -391,8 +391,7 @@ public static class ConnectionTree
             // An empty or new children list sorts to false.
             list = folder.Children ??= new List<ConnectionItem>();
         }
-        // The list can never be null here, so the result is just SortList's.
-        return list is not null && SortList(list, recursive);
+        return SortList(list, recursive);
     }
 
     /// <summary>Sorts one list, folders before connections, by name. Returns whether it changed.</summary>
@@ -538,7 +537,7 @@ public static class ConnectionTree
     /// plus where each new id came from so the caller can find the password
     /// it was saved under.
     /// </summary>
-    public static (ConnectionItem, Dictionary<Guid, Guid> Old) Duplicated(ConnectionItem item)
+    public static (ConnectionItem, Dictionary<Guid, Guid> IdMap) Duplicated(ConnectionItem item)
     {
         (List<ConnectionItem> copy, Dictionary<Guid, Guid> map) = WithFreshIds(new[] { item });
         copy[0].Name = string.Format(CoreStrings.CopyName, copy[0].Name);
@@ -549,17 +548,16 @@ public static class ConnectionTree
     /// Deep copies of items, each node under a new id, plus a map from each
     /// old id to its new one.
     /// </summary>
-    public static (List<ConnectionItem> Items, Dictionary<Guid, Guid> Old) WithFreshIds(
+    public static (List<ConnectionItem> Items, Dictionary<Guid, Guid> IdMap) WithFreshIds(
         IEnumerable<ConnectionItem> items)
     {
         var map = new Dictionary<Guid, Guid>();
         // Clone is relied on to copy children as well; give walks them and assigns new ids in
         // place.
-        List<ConnectionItem> copym = items.Select(i => i.Clone()).ToList();
+        List<ConnectionItem> copies = items.Select(i => i.Clone()).ToList();
         void give(ConnectionItem node)
         {
             var id = Guid.NewGuid();
-            // The map goes from old id to new id, despite the tuple's name Old.
             map[node.Id] = id;
             node.Id = id;
             foreach (ConnectionItem child in node.Children ?? new List<ConnectionItem>())
@@ -567,8 +565,8 @@ public static class ConnectionTree
                 give(child);
             }
         }
-        copym.ForEach(give);
-        return (copym, map);
+        copies.ForEach(give);
+        return (copies, map);
     }
 
     /// <summary>

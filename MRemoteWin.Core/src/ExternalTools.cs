@@ -19,10 +19,9 @@ public sealed record ExternalToolLaunch(string Executable, string[] Arguments)
         var b = new StringBuilder("\"");
         foreach (var r in text.EnumerateRunes())
         {
-            // 34 is the double quote and 92 the backslash; both are escaped so the quoted text
-            // stays unambiguous.
-            if (r.Value == 34) b.Append("\\\"");
-            else if (r.Value == 92) b.Append("\\\\");
+            // The double quote and the backslash are escaped so the quoted text stays unambiguous.
+            if (r.Value == '"') b.Append("\\\"");
+            else if (r.Value == '\\') b.Append("\\\\");
             else if (ExternalTools.Hidden(r)) b.Append(CultureInfo.InvariantCulture, $"\\u{r.Value:X4}");
             else b.Append(r.ToString());
         }

@@ -234,8 +234,8 @@ public sealed class PasswordVault
         if (map is null) throw new PasswordVaultException(VaultError.Corrupt);
 
         var result = new Dictionary<Guid, string>();
-        foreach (var (key64, value) in map)
-            if (Guid.TryParse(key64, out var id)) result[id] = value;
+        foreach (var (idString, value) in map)
+            if (Guid.TryParse(idString, out var id)) result[id] = value;
         return result;
     }
 

@@ -21,7 +21,7 @@ public sealed record RdpSettings
     public string GatewayHost { get; set; } = "";
 
     /// <summary>Keyboard layout as a Windows LCID (1033 = en-US).</summary>
-    public uint KeyboardLayout { get; set; } = 1033;
+    public uint KeyboardLayout { get; set; } = (uint)MRemoteWin.Core.KeyboardLayout.UsEnglish;
     public bool HighDpi { get; set; } = true;
     public bool Nla { get; set; } = true;
     public bool SoundAtRemote { get; set; }

@@ -17,10 +17,10 @@ public static class WebAddress
         // One leading scheme is stripped, in either case, so that a host typed as a full URL still
         // works; the connection's own protocol always decides the scheme.
         string host = item.Host.Trim();
-        foreach (string scheme in new[] { "http://", "https://" })
+        foreach (string prefix in new[] { "http://", "https://" })
         {
-            if (host.StartsWith(scheme, StringComparison.OrdinalIgnoreCase))
-                host = host[scheme.Length..];
+            if (host.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                host = host[prefix.Length..];
         }
         // '@' is rejected before the path is split off, so it is refused even when it appears only
         // in the path.
@@ -47,13 +47,13 @@ public static class WebAddress
         // An IPv6 literal must be put back in brackets before it goes into a URL.
         if (host.Contains(':'))
             host = "[" + host + "]";
-        string scheme2 = item.Proto == ConnectionProtocol.Https ? "https" : "http";
+        string scheme = item.Proto == ConnectionProtocol.Https ? "https" : "http";
         string port = item.Port == ConnectionProtocols.DefaultPort(item.Proto) ? "" : $":{item.Port}";
         if (path.StartsWith('?') || path.StartsWith('#'))
             path = "/" + path;
         if (path.Length == 0)
             path = "/";
-        return Uri.TryCreate($"{scheme2}://{host}{port}{path}", UriKind.Absolute, out var uri)
+        return Uri.TryCreate($"{scheme}://{host}{port}{path}", UriKind.Absolute, out var uri)
                && uri.Host.Length > 0
             ? uri
             : null;

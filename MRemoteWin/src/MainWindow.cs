@@ -124,7 +124,7 @@ public partial class MainWindow : FluentWindow
 
     async Task OfferMoveToFgAsync(Uri setupUrl)
     {
-        var choice = PromptDialog.Show(this, Strings.BridgeTitle, Strings.BridgeMessage, [Strings.BridgeMove, Strings.BridgeLater]).Item1;
+        var choice = PromptDialog.Show(this, Strings.BridgeTitle, Strings.BridgeMessage, [Strings.BridgeMove, Strings.BridgeLater]).Choice;
         if (choice != 0) return;
         // Shutting down with unsaved edits would lose them.
         _vm.Store.FlushPendingSave();
@@ -239,8 +239,8 @@ public partial class MainWindow : FluentWindow
             host.Visibility = id == activeId ? Visibility.Visible : Visibility.Collapsed;
         // Focus is deferred until the host has become visible and laid out; the lookup is repeated
         // because the tab may be gone by then.
-        if (activeId is { } id2)
-            Dispatcher.InvokeAsync(() => _hosts.GetValueOrDefault(id2)?.FocusSession());
+        if (activeId is { } shownId)
+            Dispatcher.InvokeAsync(() => _hosts.GetValueOrDefault(shownId)?.FocusSession());
     }
 
     void OnAltReleased(object sender, KeyEventArgs e)

@@ -19,12 +19,8 @@ public sealed class RdpClientHost : AxHost
         {
             // The control counts as available only when its in-process server is registered.
             using var key = Registry.ClassesRoot.OpenSubKey($"CLSID\\{{{id}}}\\InprocServer32");
-            // Close always returns true, so this only disposes the key early; the using does it
-            // again.
-            return key is not null && Close(key);
+            return key is not null;
         });
-
-    private static bool Close(RegistryKey key) { key.Dispose(); return true; }
 
     private ConnectionPointCookie? _cookie;
 
