@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using MRemoteWin.Core;
-
 namespace MRemoteWin.Core;
 
 /// <summary>

@@ -654,7 +654,7 @@ public sealed class ConnectionStore : IDisposable
 
     public void SetExpandedMany(IEnumerable<Guid> ids, bool expanded)
     {
-        var folders = ids.Select(Item).Where(i => i is not null && i is { IsFolder: true, IsExpanded: var e } && e != expanded).ToList();
+        var folders = ids.Select(Item).Where(i => i is { IsFolder: true, IsExpanded: var e } && e != expanded).ToList();
         if (folders.Count > 0)
             Edit(_ => folders.ForEach(f => f!.IsExpanded = expanded));
     }

@@ -2,7 +2,7 @@ namespace MRemoteWin.Core;
 
 
 
-    public sealed partial class SftpProcess
+public sealed partial class SftpProcess
 
 {
 

@@ -40,7 +40,7 @@ public static class SftpLaunch
 
                 // These flags take a value; when the flag ends its token the value is the next
                 // token, otherwise it is attached.
-                if ("BbcDEeFIiJLlmOoPpQRSWw".Contains(flag))
+                if (SshArguments.FlagsWithArgument.Contains(flag))
 
                 {
 

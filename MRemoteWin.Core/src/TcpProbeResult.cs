@@ -1,5 +1,3 @@
-using System.Net.Sockets;
-
 namespace MRemoteWin.Core;
 
 public sealed record TcpProbeResult(string Host, int Port, IReadOnlyList<string> Addresses, string? ConnectedAddress,

@@ -159,8 +159,7 @@ public partial class MainWindow : FluentWindow
         return new SettingsOptions(settings.Language, Localization.AtLaunch,
             language =>
             {
-                var next = AppSettings.Load(App.Paths.SettingsPath);
-                next = next with { Language = language };
+                var next = AppSettings.Load(App.Paths.SettingsPath) with { Language = language };
                 next.Save(App.Paths.SettingsPath);
             },
             Theme.Choice, Theme.Set, RestartForLanguage, Localization.WindowsUi);
