@@ -48,7 +48,7 @@ public sealed record RdpPlan(
         // With high DPI the desktop follows the display's scale; the device factor takes the
         // nearest tier at or below it.
         uint desktop = rdp.HighDpi
-            ? (uint)System.Math.Clamp(System.Math.Round(dpiScale * 100), 100, 500)
+            ? (uint)Math.Clamp(Math.Round(dpiScale * 100), 100, 500)
             : 100;
         // Example: desktop 125 gives device 100, 150 gives 140, 200 gives 180.
         uint device = desktop >= 180 ? 180u : desktop >= 140 ? 140u : 100u;
